@@ -13,11 +13,9 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Threading;
 using System.Text;
-using KNXToolboxIP;
 using System.IO;
 using System.Runtime.CompilerServices;
 using EnerLinxDotCom.Network.Servers;
-using EnerLinxDotCom.Network;
 
 namespace ZenroTix
 {

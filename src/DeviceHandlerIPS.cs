@@ -14,7 +14,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.IO;
 
-using VelvaZoDotCom.Network.Servers;
+using EnerLinxDotCom.Network.Servers;
 
 namespace ZenroTix
 {

@@ -143,14 +143,14 @@ namespace ZenroTix
 
         public static FirmwareInfo[] FindFirmware(DeviceTypes devType)
         {
-            string strPath = Assembly.GetExecutingAssembly().GetName().CodeBase;
+            string strPath = Assembly.GetExecutingAssembly().Location;
             string test = "file:///";
             if (strPath.ToLower().StartsWith(test))
             {
                 strPath = strPath.Remove(0, test.Length);
             }
             strPath = Path.GetDirectoryName(strPath);
-            strPath += @"\firmware";
+            strPath = Path.Combine(strPath, "firmware");
             if (Directory.Exists(strPath))
             {
                 StringBuilder strFilter = new StringBuilder();

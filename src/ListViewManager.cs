@@ -425,7 +425,7 @@ namespace ZenroTix
         /// Highlights the rows of the given devices in every list. A null colour falls back to
         /// black text on LightSteelBlue, and a null bSelectItem leaves the selection as it is.
         /// </summary>
-        public static void MarkListViewRows(MainForm.backgroundWorkerDeviceInfo[] devInfo, ref ListViewEx[] lvArr, Color? colRow, Color? colText, bool? bSelectItem)
+        public static void MarkListViewRows(MainForm.backgroundWorkerDeviceInfo[] devInfo, ref ListViewEx[] lvArr, Color? colRow, Color? colText, bool? bSelectItem = null)
         {
             ListViewItem[] items;
             foreach (ListView lv in lvArr)
@@ -484,7 +484,7 @@ namespace ZenroTix
         /// </summary>
         public static void DeleteAllProgressBarCurrentActions(ref ListViewEx[] lvArr)
         {
-            DeviceTypes dt = DeviceTypes.dtNone;
+            DeviceTypes dt;
             int ProgBarIndex;
             int ColIndex;
             ProgressBar pBar;
@@ -524,7 +524,7 @@ namespace ZenroTix
         /// their current colours. Rows without DiscoveryData get only their background reset, and
         /// their text colour is kept.
         /// </summary>
-        public static void ResetColorDeviceRow(ref ListViewEx[] lvArr, bool? bSelectItem)
+        public static void ResetColorDeviceRow(ref ListViewEx[] lvArr, bool? bSelectItem = null)
         {
             ListViewItem lvItem;
             DiscoveryClient.DiscoveryData data;

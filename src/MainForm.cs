@@ -2038,7 +2038,7 @@ namespace ZenroTix
         {
             try
             {
-                String defaultDir = Assembly.GetExecutingAssembly().GetName().CodeBase;
+                String defaultDir = Assembly.GetExecutingAssembly().Location;
 
                 String strPrefix = "file:///";
                 if (defaultDir.ToLower().StartsWith(strPrefix))
