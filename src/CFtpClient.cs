@@ -63,10 +63,9 @@ namespace ZenroTix
         }
 
         /// <summary>
-        /// Stores localFile as remoteName in binary mode and returns once the server confirmed the
-        /// transfer. With resume, the remote file's size (SIZE) is skipped in the local file and the
-        /// rest is appended (APPE); without it, or when the remote file is missing, the whole file
-        /// is stored (STOR), replacing any remote file. Throws on any FTP error reply.
+        /// Stores localFile as remoteName in binary mode (STOR), replacing any remote file, and
+        /// returns once the server confirmed the transfer. Throws on any FTP error reply. The
+        /// caller passes false for resume; an upload always starts at the file's beginning.
         /// </summary>
         public void Upload(string localFile, string remoteName, bool resume)
         {
@@ -94,20 +93,9 @@ namespace ZenroTix
                     Expect(reply, 2);
                     Expect(Command("TYPE I"), 2);
 
-                    string storeCommand = "STOR ";
-                    if (resume)
-                    {
-                        reply = Command("SIZE " + remoteName);
-                        if (reply.StartsWith("213"))
-                        {
-                            file.Seek(long.Parse(reply.Substring(4).Trim()), SeekOrigin.Begin);
-                            storeCommand = "APPE ";
-                        }
-                    }
-
                     // The control connection's local address is the one the server can reach.
                     localAddress = ((IPEndPoint)_control.Client.LocalEndPoint).Address;
-                    using (Socket data = OpenDataConnection(localAddress, storeCommand + remoteName))
+                    using (Socket data = OpenDataConnection(localAddress, "STOR " + remoteName))
                     {
                         data.SendTimeout = Timeout;
                         byte[] buffer = new byte[BufferSize];

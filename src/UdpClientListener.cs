@@ -108,6 +108,10 @@ namespace ZenroTix
                 catch (SocketException)
                 {
                 }
+                // Mono ends the blocking Receive of a closed socket with this exception instead.
+                catch (ObjectDisposedException)
+                {
+                }
             }
         }
     }

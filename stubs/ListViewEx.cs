@@ -4,7 +4,8 @@
  * with its row when the list is sorted. A timer places every embedded control over its cell's
  * bounds ten times a second while any is embedded, so it follows scrolling, column resizing and
  * reordering, sorting and resizing the same way on Windows and under Mono. A control whose row
- * is scrolled above the first visible row is hidden; one whose row left the list is removed.
+ * is scrolled above the first visible row is moved out of sight; one whose row left the list is
+ * removed.
  */
 using System;
 using System.Collections.Generic;
@@ -76,7 +77,7 @@ namespace ListViewEmbeddedControls
         }
 
         /// <summary>
-        /// Moves each control onto its cell, touching Bounds and Visible only when they change.
+        /// Moves each control onto its cell, setting Bounds only when they change.
         /// </summary>
         private void PlaceEmbeddedControls()
         {
@@ -90,11 +91,12 @@ namespace ListViewEmbeddedControls
                     continue;
                 }
                 Rectangle bounds = embedded.Item.SubItems[embedded.Column].Bounds;
-                bool visible = topItem != null && bounds.Top >= topItem.Bounds.Top && bounds.Top < ClientSize.Height;
-                if (visible && embedded.Control.Bounds != bounds)
+                // A row scrolled up under the header is moved out of sight above the list;
+                // toggling Visible instead leaves the control undrawn under Mono.
+                if (topItem == null || bounds.Top < topItem.Bounds.Top)
+                    bounds.Y = -bounds.Height;
+                if (embedded.Control.Bounds != bounds)
                     embedded.Control.Bounds = bounds;
-                if (embedded.Control.Visible != visible)
-                    embedded.Control.Visible = visible;
             }
         }
 

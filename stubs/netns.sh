@@ -94,7 +94,7 @@ ip -n "$NS_DEV" link set "$VETH_DEV" up
 set +e
 
 : > "$STANDIN_LOG"
-ip netns exec "$NS_DEV" mono "$EXE" "$DEVICES" >> "$STANDIN_LOG" 2>&1 &
+ip netns exec "$NS_DEV" mono "$EXE" "$DEVICES" >> "$STANDIN_LOG" 2>&1 9>&- &
 STANDIN_PID=$!
 for i in $(seq 1 300); do
     grep -q '^READY' "$STANDIN_LOG" && break
@@ -110,7 +110,7 @@ if ! grep -q '^READY' "$STANDIN_LOG"; then
 fi
 
 # CMD runs in the background (stdin passed on) so that a signal to this script ends it too.
-ip netns exec "$NS_PROG" "$@" <&0 &
+ip netns exec "$NS_PROG" "$@" <&0 9>&- &
 CMD_PID=$!
 wait "$CMD_PID"
 rc=$?

@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using Xunit;
 
 namespace ZenroTix.Tests
@@ -5,9 +6,12 @@ namespace ZenroTix.Tests
     public class SmokeTests
     {
         [Fact]
-        public void SameNetwork()
+        public void WindowOpens()
         {
-            Assert.True(IPAddressUtil.CheckForSameNetworkArea(new byte[] { 10, 77, 0, 1 }, new byte[] { 255, 255, 255, 0 }, new byte[] { 10, 77, 0, 9 }));
+            MainForm form = FormHost.Ui(() => { MainForm f = new MainForm(); f.Show(); return f; });
+            TabControl tabs = FormHost.Field<TabControl>(form, "tcDevices");
+            Assert.Equal(7, FormHost.Ui(() => tabs.TabPages.Count));
+            FormHost.Ui(() => form.Close());
         }
     }
 }

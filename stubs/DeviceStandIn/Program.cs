@@ -224,19 +224,12 @@ namespace ZenroTix
         /// </summary>
         static void OnUdp(int port, StandInDevice owner, byte[] data, IPEndPoint from)
         {
-            List<StandInDevice> targets = new List<StandInDevice>();
-            foreach (StandInDevice d in _devices)
-            {
-                if ((owner == null || owner == d) && d.Udp.ContainsKey(port))
-                {
-                    targets.Add(d);
-                }
-            }
             if (port == 3671)
             {
                 OnKnx(owner, data, from);
                 return;
             }
+            List<StandInDevice> targets = _devices.FindAll(d => (owner == null || owner == d) && d.Udp.ContainsKey(port));
             string text = Encoding.ASCII.GetString(data).TrimEnd('\0');
             if (port == 19000)
             {
@@ -314,12 +307,15 @@ namespace ZenroTix
 
         /// <summary>
         /// Layout read by DiscoveryClientIGS: "Gateway IG/S" identifies it, the version follows
-        /// "(", and State, Subnet..MacAdd, BaseT..PA and BusState make up the extended data.
+        /// "(", and State, Subnet..MacAdd, BaseT..PA and BusState make up the extended data. No
+        /// digit follows "IG/S " on its line, as FindDeviceWithMacAddress appends that text to
+        /// the version of a bootloader.
         /// </summary>
         static string IgsInfo(StandInDevice d)
         {
             StringBuilder sb = new StringBuilder("DISCOVERY_SEARCH_RESPONSE\r\n");
-            sb.Append("Gateway IG/S (" + d.Firmware + ")\r\n");
+            sb.Append("Gateway IG/S " + (d.Bootloader ? "Bootloader" : "Application") + "\r\n");
+            sb.Append("Firmware (" + d.Firmware + ")\r\n");
             sb.Append(d.Bootloader ? "State=Boot, Mode=Bootloader\r\n" : "State=Run, Mode=Application\r\n");
             sb.Append("IpAddr=" + d.Ip + "\r\n");
             sb.Append("Subnet=" + d.Subnet + "\r\n");
@@ -645,8 +641,8 @@ namespace ZenroTix
         }
 
         /// <summary>
-        /// FTP with user "app" and the family's password: TYPE, CWD, PWD, PASV/EPSV or PORT and
-        /// binary STOR; the stored file becomes the firmware run after the next reset.
+        /// FTP with user "app" and the family's password: TYPE, CWD, PWD, PASV or PORT and binary
+        /// STOR; the stored file becomes the firmware run after the next reset.
         /// </summary>
         static void FtpSession(StandInDevice d, TcpClient client)
         {
@@ -682,9 +678,6 @@ namespace ZenroTix
                             Write(s, loggedIn ? "230 Logged in\r\n" : "530 Login incorrect\r\n");
                             Log(d, "FTP login as " + user + (loggedIn ? " accepted" : " refused"));
                             break;
-                        case "SYST":
-                            Write(s, "215 UNIX Type: L8\r\n");
-                            break;
                         case "PWD":
                             Write(s, "257 \"/\" is the current directory\r\n");
                             break;
@@ -698,7 +691,6 @@ namespace ZenroTix
                             Write(s, "200 OK\r\n");
                             break;
                         case "PASV":
-                        case "EPSV":
                             if (passive != null)
                             {
                                 passive.Stop();
@@ -707,14 +699,7 @@ namespace ZenroTix
                             passive.Start();
                             active = null;
                             int p = ((IPEndPoint)passive.LocalEndpoint).Port;
-                            if (cmd == "PASV")
-                            {
-                                Write(s, "227 Entering Passive Mode (" + d.Ip.ToString().Replace('.', ',') + "," + (p >> 8) + "," + (p & 255) + ")\r\n");
-                            }
-                            else
-                            {
-                                Write(s, "229 Entering Extended Passive Mode (|||" + p + "|)\r\n");
-                            }
+                            Write(s, "227 Entering Passive Mode (" + d.Ip.ToString().Replace('.', ',') + "," + (p >> 8) + "," + (p & 255) + ")\r\n");
                             break;
                         case "PORT":
                             string[] h = arg.Split(',');
