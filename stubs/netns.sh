@@ -12,13 +12,15 @@
 set -u
 
 HERE=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
-NS_PROG=zenrotix-prog
-NS_DEV=zenrotix-devices
-VETH_PROG=zrtx-prog
-VETH_DEV=zrtx-devices
+# NETNS_TAG (a few letters) lets several runs go side by side in namespaces of their own.
+TAG=${NETNS_TAG:-}
+NS_PROG=zenrotix-prog$TAG
+NS_DEV=zenrotix-devices$TAG
+VETH_PROG=zrtx-prog$TAG
+VETH_DEV=zrtx-dev$TAG
 PROG_ADDR=10.77.0.1/24
 DEVICES=${STANDIN_DEVICES:-$HERE/devices.txt}
-export STANDIN_LOG=${STANDIN_LOG:-/tmp/zenrotix-standin.log}
+export STANDIN_LOG=${STANDIN_LOG:-/tmp/zenrotix-standin$TAG.log}
 
 if [ $# -eq 0 ]; then
     echo "usage: bash $0 CMD ARGS..." >&2
@@ -35,7 +37,7 @@ if [ ! -f "$EXE" ]; then
 fi
 
 # One run at a time: a second run waits instead of tearing down the first one's namespaces.
-exec 9>/tmp/zenrotix-netns.lock
+exec 9>/tmp/zenrotix-netns$TAG.lock
 flock 9
 
 STANDIN_PID=
