@@ -363,7 +363,7 @@ namespace ZenroTix
         {
             // Every log line is prefixed with a device-type text from the resources.
             if (_AddLogInfo != null)
-                _AddLogInfo(_strMACAddr, string.Format("{0} {1}", ResourcenLoader.GetString("deviceType_IPS"), loggingText));
+                _AddLogInfo(_strMACAddr, string.Format("{0} {1}", ResourcenLoader.GetString("deviceType_IGS"), loggingText));
         }
 
         public event UpdateDeviceInfo _UpdateDeviceInfo;

@@ -392,6 +392,10 @@ namespace ZenroTix
                             {
                                 _discoveryClnt.Dispose();
                                 this.DeviceRestart(pIPEndPoint, data.IpAddress, data.MacAddress);
+                                // DeviceRestart disposed its own client in the same field, so the
+                                // search below gets a fresh one.
+                                _discoveryClnt = new DiscoveryClientIPR();
+                                _discoveryClnt.Init(pIPEndPoint);
                                 if (!FindDevice(strMACAddr, nDiscoveryTimeout, ref data))
                                 {
                                     discKNXDevicesRunning = false;

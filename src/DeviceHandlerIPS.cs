@@ -306,6 +306,10 @@ namespace ZenroTix
 								// only for IPS devices -> on boot loader state, IPS devices not switch off own power
 								_discoveryClnt.Dispose();
 								DeviceRestart(pIPEndPoint, discoveryData.IpAddress, discoveryData.MacAddress);
+								// DeviceRestart disposed its own client in the same field, so the
+								// search below gets a fresh one.
+								_discoveryClnt = new DiscoveryClientIPS();
+								_discoveryClnt.Init(pIPEndPoint);
 								if (!FindDevice(strMACAddr, nDiscoveryTimeout, ref discoveryData))
 									resultFindDevice = false;
 							}

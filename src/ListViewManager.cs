@@ -1,11 +1,12 @@
 /*
  * Builds and maintains the rows of ListViewEx device lists from discovery data, with one row per
- * device keyed by MAC address. The Add methods create a row only when no item or subitem Name
- * already matches the MAC, and every subitem gets its value as its Name so that Items.Find can
- * match it. The static helpers find rows again by MAC to refresh text, recolour them, and add,
- * update or remove embedded progress bars. Each list's column layout depends on the DeviceTypes
- * value stored in lv.Tag, so the hard-coded indices in the static methods must match the subitem
- * order that the Add methods build. Each row's Tag holds its DiscoveryData.
+ * device keyed by MAC address. The Add methods create a row only when no item Name already
+ * matches the MAC; each row's Name is its MAC, as Mono's Items.Find matches only the item's
+ * Name, and every subitem gets its value as its Name. The static helpers find rows again by MAC
+ * to refresh text, recolour them, and add, update or remove embedded progress bars. Each list's
+ * column layout depends on the DeviceTypes value stored in lv.Tag, so the hard-coded indices in
+ * the static methods must match the subitem order that the Add methods build. Each row's Tag
+ * holds its DiscoveryData.
  */
 using System;
 using System.Text;
@@ -26,8 +27,8 @@ namespace ZenroTix
         /// </summary>
         public void AddItemsToDeviceListView(DiscoveryClient.DiscoveryData data, ref ListViewEx lv, string FirmwareStatus)
         {
-            // Find searches item keys and, with true, all subitem Names. The MAC subitem's Name is
-            // the MAC, so rediscovering the same device returns here without a duplicate row.
+            // Find searches item keys (the row's Name is its MAC), so rediscovering the same
+            // device returns here without a duplicate row.
             ListViewItem[] items = lv.Items.Find(data.MacAddress, true);
             if (items.Length > 0)
                 return;
@@ -42,6 +43,7 @@ namespace ZenroTix
                 case DeviceTypes.dtIPR:
                 case DeviceTypes.dtIPS:
                     ListViewItem i = new ListViewItem();
+                    i.Name = data.MacAddress;
                     i.Tag = data;
                     StringBuilder s = new StringBuilder();
 
@@ -50,8 +52,7 @@ namespace ZenroTix
 
                     //Name
                     ListViewItem.ListViewSubItem subItem = new ListViewItem.ListViewSubItem();
-                    // Name is set along with Text so that Items.Find can match on the value, and
-                    // the lookups by MAC depend on this.
+                    // Name is set along with Text; the lookups by MAC use the row's own Name.
                     subItem.Name = data.DeviceName;
                     subItem.Text = subItem.Name;
                     i.SubItems.Add(subItem);
@@ -138,6 +139,7 @@ namespace ZenroTix
                 // matches the IGS indices 6 and 7 in DeleteAllProgressBarCurrentActions.
                 case DeviceTypes.dtIGS:
                     ListViewItem igsItem = new ListViewItem();
+                    igsItem.Name = data.MacAddress;
 
                     // The IGS tooltip also leaves out the device name.
                     StringBuilder s2 = new StringBuilder();
@@ -222,6 +224,7 @@ namespace ZenroTix
                 return;
 
             ListViewItem i = new ListViewItem();
+            i.Name = data.MacAddress;
             i.Tag = data;
 
 
@@ -355,7 +358,7 @@ namespace ZenroTix
                     // IGS lists have no name column, so the version and status indices move down
                     // by one, and the name write is skipped below.
                     case DeviceTypes.dtIGS:
-                        ColPhyIndex = 2;
+                        ColPhyIndex = 1;
                         ColNewFirmwareIndex = 4;
                         ColFirmFirmwareIndex = 5;
                         ColIPIndex = 2;

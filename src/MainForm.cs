@@ -189,6 +189,9 @@ namespace ZenroTix
             // Keeps the one status column a few pixels narrower than the list, so long messages
             // use the full width. statusMsgList_SizeChanged repeats this on every resize.
             ch_msg.Width = statusMsgList.Size.Width - 5;
+            // Messages are read and copied, not edited: under Mono a right click (the copy menu)
+            // on a message whose label edit a second click began ends the program.
+            statusMsgList.LabelEdit = false;
 
             // The Tag lets the shared cbFirmware_SelectedIndexChanged handler find the matching
             // entry in _firmwares for whichever combo fired.
@@ -1973,9 +1976,9 @@ namespace ZenroTix
 
                     if(e.IsSelected)
                     {
-                        // The tooltip holds the device details with \n breaks. A TextBox needs
-                        // \r\n to show line breaks.
-                        tbExtendedDeviceInfo.Text = e.Item.ToolTipText.Replace("\n", "\r\n");
+                        // The tooltip holds the device details with \n or \r\n breaks. A TextBox
+                        // needs \r\n, and Mono's draws \r\r\n lines over each other.
+                        tbExtendedDeviceInfo.Text = e.Item.ToolTipText.Replace("\r\n", "\n").Replace("\n", "\r\n");
                         tbExtendedDeviceInfo.ScrollBars = ScrollBars.Vertical;
 
                         DiscoveryClient.DiscoveryData data = (curLV.Items[e.ItemIndex].Tag as DiscoveryClient.DiscoveryData);
