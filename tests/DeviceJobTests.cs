@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Net;
@@ -192,6 +193,16 @@ namespace ZenroTix.Tests
                 device.IpAddress = IPAddress.Loopback.ToString();
                 Assert.False(client.BlinkDevice(device, 500));
             }
+        }
+
+        [Fact]
+        public void IgsHandlerLogsAsIgs()
+        {
+            List<string> lines = new List<string>();
+            DeviceHandlerIGS handler = new DeviceHandlerIGS();
+            handler._AddLogInfo += (mac, text) => lines.Add(text);
+            handler.DeviceBlink(new IPEndPoint(IPAddress.Parse(IPAddressUtil.ReturnAllValidIPAddresses()[0]), 0), "10.77.0.21", Boiler);
+            Assert.StartsWith(ResourcenLoader.GetString("deviceType_IGS") + " ", lines[0]);
         }
     }
 }
