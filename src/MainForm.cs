@@ -2410,8 +2410,10 @@ namespace ZenroTix
         {
             if (Control.ModifierKeys == Keys.Control && e.KeyChar == (char)'\x01')
             {
-                // The CTRL + A key combination was pressed.
-                tbExtendedDeviceInfo.SelectAll();
+                // The CTRL + A key combination was pressed. Select(0, length) rather than
+                // SelectAll: Mono's TextBox selects all on Ctrl+A itself, and SelectAll then
+                // clears that selection again.
+                tbExtendedDeviceInfo.Select(0, tbExtendedDeviceInfo.TextLength);
             }
         }
 
