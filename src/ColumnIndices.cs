@@ -22,16 +22,16 @@ namespace ZenroTix
     }
 
     /// <summary>
-    /// The columns that blink and restart read: IP and MAC.
+    /// The columns that blink and restart read: IP and MAC, where the update reads them too.
     /// </summary>
     public enum BlinkColumnIndices
     {
-        DevIPColumnOffset = 3,
-        DevIPColumnOffsetInAllDeviceListview = 4,
-        DevIPColumnOffsetIGSDeviceListview = 2,
-        DevMACColumnOffset = 4,
-        DevMACColumnOffsetInAllDeviceListview = 5,
-        DevMACColumnOffsetIGSDeviceListview = 3
+        DevIPColumnOffset = UpdateColumnIndices.DevIPColumnOffset,
+        DevIPColumnOffsetInAllDeviceListview = UpdateColumnIndices.DevIPColumnOffsetInAllDeviceListview,
+        DevIPColumnOffsetIGSDeviceListview = UpdateColumnIndices.DevIPColumnOffsetIGSDeviceListview,
+        DevMACColumnOffset = UpdateColumnIndices.DevMACColumnOffset,
+        DevMACColumnOffsetInAllDeviceListview = UpdateColumnIndices.DevMACColumnOffsetInAllDeviceListview,
+        DevMACColumnOffsetIGSDeviceListview = UpdateColumnIndices.DevMACColumnOffsetIGSDeviceListview
     }
 
     /// <summary>

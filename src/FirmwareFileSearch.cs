@@ -144,11 +144,6 @@ namespace ZenroTix
         public static FirmwareInfo[] FindFirmware(DeviceTypes devType)
         {
             string strPath = Assembly.GetExecutingAssembly().Location;
-            string test = "file:///";
-            if (strPath.ToLower().StartsWith(test))
-            {
-                strPath = strPath.Remove(0, test.Length);
-            }
             strPath = Path.GetDirectoryName(strPath);
             strPath = Path.Combine(strPath, "firmware");
             if (Directory.Exists(strPath))

@@ -2043,12 +2043,7 @@ namespace ZenroTix
             {
                 String defaultDir = Assembly.GetExecutingAssembly().Location;
 
-                String strPrefix = "file:///";
-                if (defaultDir.ToLower().StartsWith(strPrefix))
-                {
-                    defaultDir = defaultDir.Remove(0, strPrefix.Length);
-                }
-                // GetDirectoryName turns "C:/Tools/app.exe" into "C:\Tools", which the dialog then
+                // GetDirectoryName turns "C:\Tools\app.exe" into "C:\Tools", which the dialog then
                 // uses as its start folder.
                 defaultDir = Path.GetDirectoryName(defaultDir);
 
