@@ -41,8 +41,7 @@ namespace ZenroTix
             }
         }
         /// <summary>
-        /// Recomputes the file names, but the local name uses the dash-separated MAC captured in
-        /// the constructor, so it keeps the constructor's MAC.
+        /// Recomputes the file names, the local one with the new MAC in dash-separated form.
         /// </summary>
         public string MacAddress
         {
@@ -140,6 +139,7 @@ namespace ZenroTix
             if (m_isValid)
             {
                 m_remoteBackupFilename = string.Format(c_remoteBackupFilename, m_ipAddress.ToString());
+                m_strMacAddress = m_macAddress.Replace(':', '-');
                 if (m_useDateTimeInLocalBackupFilename)
                     m_localBackupFilename = string.Format(c_localBackupFilename_WithDateTime, m_strDateTime, m_strMacAddress);
                 else
@@ -148,8 +148,8 @@ namespace ZenroTix
         }
 
         /// <summary>
-        /// astimatedSize is used only as the progress denominator. Once valid, this returns true no
-        /// matter how the transfer went, and the return value of GetFileFromUrl is not used.
+        /// astimatedSize is used only as the progress denominator. Returns true when the device
+        /// sent the whole backup, false when the instance is invalid or the download broke off.
         /// Connection errors propagate to the caller as exceptions.
         /// </summary>
         public bool Backup(int astimatedSize)
@@ -157,8 +157,7 @@ namespace ZenroTix
             bool Result = false;
             if (m_isValid)
             {
-                GetFileFromUrl(m_ipAddress, m_localBackupFilename, astimatedSize);
-                Result = true;
+                Result = GetFileFromUrl(m_ipAddress, m_localBackupFilename, astimatedSize);
             }
             return Result;
         }
@@ -241,25 +240,25 @@ namespace ZenroTix
                         OnRestoreProgress(100);
                 }
 
-                // Finished is raised once the body is written but before the response is read, so
-                // a failing response throws after handlers were told true.
-                if (OnRestoreFinished != null)
-                    OnRestoreFinished(true);
-
                 // GetResponse throws WebException for error status codes, which ends Restore with
-                // an exception.
+                // an exception before handlers are told the restore finished.
+                string answer;
                 using (var response = request.GetResponse())
                 using (var stream = response.GetResponseStream())
                 using (var reader = new StreamReader(stream))
-                    return reader.ReadToEnd();
+                    answer = reader.ReadToEnd();
+
+                if (OnRestoreFinished != null)
+                    OnRestoreFinished(true);
+                return answer;
             }
         }
         /// <summary>
         /// Fetches the backup over a raw TCP connection to port 80 with a one-line "GET
         /// /backup.tgs" request. It reads until the peer closes the connection or a 5-second read
-        /// timeout occurs, and any exception in the loop just stops reading and keeps what arrived.
+        /// timeout occurs, and any exception in the loop stops reading and keeps what arrived.
         /// The file is then rewritten with only the bytes after the first blank line, which removes
-        /// the response header block. Result is never set to true.
+        /// the response header block. Result is true only when the peer closed the connection.
         /// </summary>
         private bool GetFileFromUrl(IPAddress ipAddress, string filename, int astimatedSize)
         {
@@ -296,6 +295,8 @@ namespace ZenroTix
 
                         fileStream.Write(inBytes, nOffset, nNumBytesRead);
                     }
+                    // The device closes the connection once the whole backup is sent.
+                    Result = true;
                 }
                 catch (Exception)
                 {
@@ -309,13 +310,14 @@ namespace ZenroTix
                     byte[] buffer = br.ReadBytes((int)fileStream.Length);
                     int gdoIndex = -1;
                     // Scans for the first CR LF CR LF, and gdoIndex stops on its first CR. For
-                    // "HTTP/1.0 200 OK\r\n\r\n", that is index 15, so the body starts at 19. For
-                    // an empty file gdoIndex stays -1, and no rewrite happens.
+                    // "HTTP/1.0 200 OK\r\n\r\n", that is index 15, so the body starts at 19 and is
+                    // empty. Without a separator gdoIndex ends on the last byte, and as for an
+                    // empty file (gdoIndex -1) no rewrite happens.
                     foreach (var b in buffer)
                     {
                         gdoIndex++;
                         if (b == 13 && //cr
-                            buffer.Length > gdoIndex + 4 && //is minimum lenght
+                            buffer.Length >= gdoIndex + 4 && //is minimum lenght
                             buffer[gdoIndex + 1] == 10 && //lf
                             buffer[gdoIndex + 2] == 13 && //cr
                             buffer[gdoIndex + 3] == 10 //lf
@@ -328,7 +330,7 @@ namespace ZenroTix
                     fileStream.Close();
 
 
-                    if (gdoIndex != -1)
+                    if (gdoIndex != -1 && buffer.Length >= gdoIndex + 4)
                     {
                         byte[] newBuff = new byte[buffer.Length - (gdoIndex + 4)];
                         Array.Copy(buffer, gdoIndex + 4, newBuff, 0, newBuff.Length);
@@ -336,11 +338,11 @@ namespace ZenroTix
                     }
                 }
 
-                // 100 percent and a true finish are reported whatever was received.
-                if (OnBackupProgress != null)
+                // 100 percent is reported only for a whole backup, and the finish carries the result.
+                if (Result && OnBackupProgress != null)
                     OnBackupProgress(100);
                 if (OnBackupFinished != null)
-                    OnBackupFinished(true);
+                    OnBackupFinished(Result);
                 fileStream.Close();
                 stream.Close();
             }

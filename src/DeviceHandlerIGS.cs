@@ -176,7 +176,7 @@ namespace ZenroTix
             catch (Exception eE)
             {
                 OnAddLogInfo(string.Format("{0} {1}! Err: {2}",
-                    ResourcenLoader.GetString("deviceHandler_search_devices_begin") + ResourcenLoader.GetString("deviceType_IGS"),
+                    string.Format(ResourcenLoader.GetString("deviceHandler_search_devices_begin"), ResourcenLoader.GetString("deviceType_IGS")),
                     ResourcenLoader.GetString("deviceUpdateStatus_failed"), eE.Message));
             }
             finally
@@ -205,6 +205,8 @@ namespace ZenroTix
                 // 100 in the finally block whatever the outcome.
                 OnSetProgressBarDevice(0);
 
+                // Attached once however often StartUpdate runs.
+                _ftpUpdater.OnFtpUploadProgress -= new FtpFirmwareUpdate.UploadProgressEventHandler(OnFtpUploadProgress);
                 _ftpUpdater.OnFtpUploadProgress += new FtpFirmwareUpdate.UploadProgressEventHandler(OnFtpUploadProgress);
                 // Active FTP for the normal path; the bootloader path uses its own client in
                 // passive mode.
@@ -303,9 +305,9 @@ namespace ZenroTix
 
         /// <summary>
         /// Repeats FindDeviceWithMacAddress on the current _discoveryClnt until it returns true,
-        /// filling _discoverData by ref. After each miss the counter grows by
-        /// DiscoveryResponseTimeout, whatever _discoveryTimeout is, and once it reaches 300000 the
-        /// search stops with false. Example: a step of 3000 allows 100 misses.
+        /// filling _discoverData by ref. After each miss the counter grows by _discoveryTimeout,
+        /// the wait of that attempt, and once it reaches 300000 the search stops with false.
+        /// Example: a step of 3000 allows 100 misses.
         /// </summary>
         private bool FindDevice(string _macAddr, int _discoveryTimeout, ref DiscoveryClient.DiscoveryData _discoverData)
         {
@@ -314,7 +316,7 @@ namespace ZenroTix
 
             while (_discoveryClnt.FindDeviceWithMacAddress(_macAddr, _discoveryTimeout, ref _discoverData) == false)
             {
-                i += DiscoveryClient.DiscoveryResponseTimeout;
+                i += _discoveryTimeout;
                 if (i >= 300000)
                 {
                     result = false;
@@ -379,32 +381,32 @@ namespace ZenroTix
         /// </summary>
         event UpdateDeviceInfo IDeviceHandler.UpdateDeviceInfo
         {
-            add { _UpdateDeviceInfo += new UpdateDeviceInfo(value); }
-            remove { _UpdateDeviceInfo -= new UpdateDeviceInfo(value); }
+            add { _UpdateDeviceInfo += value; }
+            remove { _UpdateDeviceInfo -= value; }
         }
 
         event CurrentDeviceAction IDeviceHandler.CurrentDeviceAction
         {
-            add { _CurrentDeviceAction += new CurrentDeviceAction(value); }
-            remove { _CurrentDeviceAction -= new CurrentDeviceAction(value); }
+            add { _CurrentDeviceAction += value; }
+            remove { _CurrentDeviceAction -= value; }
         }
 
         event AddLogInfo IDeviceHandler.AddLogInfo
         {
-            add { _AddLogInfo += new AddLogInfo(value); }
-            remove { _AddLogInfo -= new AddLogInfo(value); }
+            add { _AddLogInfo += value; }
+            remove { _AddLogInfo -= value; }
         }
 
         event AddStatusInfo IDeviceHandler.AddStatusInfo
         {
-            add { _AddStatusInfo += new AddStatusInfo(value); }
-            remove { _AddStatusInfo -= new AddStatusInfo(value); }
+            add { _AddStatusInfo += value; }
+            remove { _AddStatusInfo -= value; }
         }
 
         event SetProgressBarDevice IDeviceHandler.SetProgressBarDevice
         {
-            add { _SetProgressBarDevice += new SetProgressBarDevice(value); }
-            remove { _SetProgressBarDevice -= new SetProgressBarDevice(value); }
+            add { _SetProgressBarDevice += value; }
+            remove { _SetProgressBarDevice -= value; }
         }
 
         //------------------------Upload Firmware----------------------

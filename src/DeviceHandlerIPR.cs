@@ -78,35 +78,33 @@ namespace ZenroTix
             remove { _updateDeviceInfo -= value; }
         }
         /// <summary>
-        /// The interface events feed the same backing delegates. value.Invoke wraps the subscriber
-        /// in a new delegate whose target is that subscriber; remove still matches because delegate
-        /// equality compares target and method, so the same delegate instance must be passed to
-        /// remove.
+        /// The interface events feed the same backing delegates with the subscriber itself, so a
+        /// remove with an equal delegate, such as a fresh one for the same method, takes it off.
         /// </summary>
         event UpdateDeviceInfo IDeviceHandler.UpdateDeviceInfo
         {
-            add { _updateDeviceInfo += value.Invoke; }
-            remove { _updateDeviceInfo -= value.Invoke; }
+            add { _updateDeviceInfo += value; }
+            remove { _updateDeviceInfo -= value; }
         }
         event CurrentDeviceAction IDeviceHandler.CurrentDeviceAction
         {
-            add { _currentDeviceAction += value.Invoke; }
-            remove { _currentDeviceAction -= value.Invoke; }
+            add { _currentDeviceAction += value; }
+            remove { _currentDeviceAction -= value; }
         }
         event AddLogInfo IDeviceHandler.AddLogInfo
         {
-            add { _addLogInfo += value.Invoke; }
-            remove { _addLogInfo -= value.Invoke; }
+            add { _addLogInfo += value; }
+            remove { _addLogInfo -= value; }
         }
         event AddStatusInfo IDeviceHandler.AddStatusInfo
         {
-            add { _addStatusInfo += value.Invoke; }
-            remove { _addStatusInfo -= value.Invoke; }
+            add { _addStatusInfo += value; }
+            remove { _addStatusInfo -= value; }
         }
         event SetProgressBarDevice IDeviceHandler.SetProgressBarDevice
         {
-            add { _setProgressBarDevice += value.Invoke; }
-            remove { _setProgressBarDevice -= value.Invoke; }
+            add { _setProgressBarDevice += value; }
+            remove { _setProgressBarDevice -= value; }
         }
         #endregion EventHandler
 
@@ -304,7 +302,7 @@ namespace ZenroTix
             }
             catch (Exception ex)
             {
-                OnAddLogInfo(string.Format("{0} {1}! Err: {2}", ResourcenLoader.GetString("deviceHandler_search_devices_begin") + ResourcenLoader.GetString("deviceType_IPR"), ResourcenLoader.GetString("deviceUpdateStatus_failed"), ex.Message));
+                OnAddLogInfo(string.Format("{0} {1}! Err: {2}", string.Format(ResourcenLoader.GetString("deviceHandler_search_devices_begin"), ResourcenLoader.GetString("deviceType_IPR")), ResourcenLoader.GetString("deviceUpdateStatus_failed"), ex.Message));
             }
             finally
             {
@@ -333,6 +331,8 @@ namespace ZenroTix
             {
                 OnAddLogInfo(ResourcenLoader.GetString("deviceUpdateStatus_start"));
                 _progressBarMainPercent = 0;
+                // Progress of an earlier run must not pass for this run's finished transfer.
+                _FirmwareUpdateProgress = 0;
                 OnSetProgressBarDevice(0);
                 // TFTP
                 _firmwareFile = strFirmware;
@@ -467,9 +467,9 @@ namespace ZenroTix
 
         /// <summary>
         /// Retries the MAC search until it succeeds or the counted time reaches two minutes. Each
-        /// failed attempt adds DiscoveryResponseTimeout to the counter, whatever _discoveryTimeout
-        /// was. If that constant were 2000 ms, the loop would give up after 60 misses. It uses the
-        /// current _discoveryClnt, so the caller must have initialized that client first.
+        /// failed attempt adds the _discoveryTimeout it waited to the counter. With 2000 ms, the
+        /// loop gives up after 60 misses. It uses the current _discoveryClnt, so the caller must
+        /// have initialized that client first.
         /// </summary>
         private bool FindDevice(string _macAddr, int _discoveryTimeout, ref DiscoveryClient.DiscoveryData _discoverData)
         {
@@ -477,7 +477,7 @@ namespace ZenroTix
             int cntTimeout = 0;
             while (!_discoveryClnt.FindDeviceWithMacAddress(_macAddr, _discoveryTimeout, ref _discoverData))
             {
-                cntTimeout += DiscoveryClient.DiscoveryResponseTimeout;
+                cntTimeout += _discoveryTimeout;
                 if (cntTimeout >= 120 * 1000)
                 {
                     found = false;

@@ -33,32 +33,32 @@ namespace ZenroTix
 		// events registration is explicitly
 		event UpdateDeviceInfo IDeviceHandler.UpdateDeviceInfo
 		{
-			add { this._UpdateDeviceInfo += new UpdateDeviceInfo(value); }
-			remove { this._UpdateDeviceInfo -= new UpdateDeviceInfo(value); }
+			add { this._UpdateDeviceInfo += value; }
+			remove { this._UpdateDeviceInfo -= value; }
 		}
 
 		event CurrentDeviceAction IDeviceHandler.CurrentDeviceAction
 		{
-			add { this._CurrentDeviceAction += new CurrentDeviceAction(value); }
-			remove { this._CurrentDeviceAction -= new CurrentDeviceAction(value); }
+			add { this._CurrentDeviceAction += value; }
+			remove { this._CurrentDeviceAction -= value; }
 		}
 
 		event AddLogInfo IDeviceHandler.AddLogInfo
 		{
-			add { this._AddLogInfo += new AddLogInfo(value); }
-			remove { this._AddLogInfo -= new AddLogInfo(value); }
+			add { this._AddLogInfo += value; }
+			remove { this._AddLogInfo -= value; }
 		}
 
 		event AddStatusInfo IDeviceHandler.AddStatusInfo
 		{
-			add { this._AddStatusInfo += new AddStatusInfo(value); }
-			remove { this._AddStatusInfo -= new AddStatusInfo(value); }
+			add { this._AddStatusInfo += value; }
+			remove { this._AddStatusInfo -= value; }
 		}
 
 		event SetProgressBarDevice IDeviceHandler.SetProgressBarDevice
 		{
-			add { this._SetProgressBarDevice += new SetProgressBarDevice(value); }
-			remove { this._SetProgressBarDevice -= new SetProgressBarDevice(value); }
+			add { this._SetProgressBarDevice += value; }
+			remove { this._SetProgressBarDevice -= value; }
 		}
 		#endregion
 
@@ -213,7 +213,7 @@ namespace ZenroTix
 			}
 			catch (System.Exception ex)
 			{
-				OnAddLogInfo(string.Format("{0} {1}! Err: {2}", ResourcenLoader.GetString("deviceHandler_search_devices_begin") + ResourcenLoader.GetString("deviceType_IPS"), ResourcenLoader.GetString("deviceUpdateStatus_failed"), ex.Message));
+				OnAddLogInfo(string.Format("{0} {1}! Err: {2}", string.Format(ResourcenLoader.GetString("deviceHandler_search_devices_begin"), ResourcenLoader.GetString("deviceType_IPS")), ResourcenLoader.GetString("deviceUpdateStatus_failed"), ex.Message));
 			}
 			finally
 			{
@@ -246,6 +246,8 @@ namespace ZenroTix
 			{
 				OnAddLogInfo(ResourcenLoader.GetString("deviceUpdateStatus_start"));
 				_progressBarMainPercent = 0;
+				// Progress of an earlier run must not pass for this run's finished transfer.
+				_FirmwareUpdateProgress = 0;
 				OnSetProgressBarDevice(0);
 
 				// The handlers must be attached before Start so the first file request and
@@ -427,9 +429,8 @@ namespace ZenroTix
 
 		/// <summary>
 		/// Retries the MAC search until it succeeds or the summed time reaches 120000 ms. Each
-		/// failed try adds DiscoveryResponseTimeout, not the _discoveryTimeout passed to the
-		/// search. For example, a response timeout of 2000 would allow 60 failed tries. On success,
-		/// _discoverData holds the device's current data.
+		/// failed try adds the _discoveryTimeout it waited. For example, a timeout of 2000 allows
+		/// 60 failed tries. On success, _discoverData holds the device's current data.
 		/// </summary>
 		private bool FindDevice(string _macAddr, int _discoveryTimeout, ref DiscoveryClient.DiscoveryData _discoverData)
 		{
@@ -437,7 +438,7 @@ namespace ZenroTix
 			bool result = true;
 			while (_discoveryClnt.FindDeviceWithMacAddress(_macAddr, _discoveryTimeout, ref _discoverData) == false)
 			{
-				nSearchTime += DiscoveryClient.DiscoveryResponseTimeout;
+				nSearchTime += _discoveryTimeout;
 				if (nSearchTime >= 120000)
 				{
 					result = false;

@@ -191,7 +191,7 @@ namespace ZenroTix
             catch (Exception exp)
             {
                 OnAddLogInfo(String.Format("{0} {1}! Err: {2}",
-                    ResourcenLoader.GetString("deviceHandler_search_devices_begin") + ResourcenLoader.GetString("deviceType_TGS"),
+                    String.Format(ResourcenLoader.GetString("deviceHandler_search_devices_begin"), ResourcenLoader.GetString("deviceType_TGS")),
                     ResourcenLoader.GetString("deviceUpdateStatus_failed"),
                     exp.Message));
             }
@@ -223,7 +223,8 @@ namespace ZenroTix
                 // run's progress.
                 _progressBarMainPercent = 0;
 
-                // Set firmware progress event
+                // Set firmware progress event, once however often StartUpdate runs
+                _ftpUpdater.OnFtpUploadProgress -= new FtpFirmwareUpdate.UploadProgressEventHandler(OnFtpUploadProgress);
                 _ftpUpdater.OnFtpUploadProgress += new FtpFirmwareUpdate.UploadProgressEventHandler(OnFtpUploadProgress);
                 // The upload uses passive FTP mode.
                 _ftpUpdater.UseActiveFTP = false;
@@ -235,6 +236,8 @@ namespace ZenroTix
                 // configure configuration manager
                 ConfigurationManager cfgMgr = new ConfigurationManager(IPAddress.Parse(strDeviceIP),
                                                                         strMACAddr);
+                // The restore reports its progress also when a backup of an earlier run is reused.
+                cfgMgr.OnRestoreProgress += new ConfigurationManager.RestoreProgressEventHandler(OnRestoreProgress);
 
                 // if bootloadermode == true then do not try to backup; no backup possible
                 if ((_isInBootloadermode == false) && (cfgMgr.ExistLocalBackupFile() == false))
@@ -247,9 +250,14 @@ namespace ZenroTix
                     OnAddLogInfo(ResourcenLoader.GetString("deviceUpdateStatus_backup_progress"));
 
                     cfgMgr.OnBackupProgress += new ConfigurationManager.BackupProgressEventHandler(OnBackupProgress);
-                    cfgMgr.OnRestoreProgress += new ConfigurationManager.RestoreProgressEventHandler(OnRestoreProgress);
 
-                    cfgMgr.Backup(1048576);
+                    if (!cfgMgr.Backup(1048576))
+                    {
+                        // A broken-off download is no backup to restore later: it is removed, and
+                        // the update stops before the firmware is replaced.
+                        cfgMgr.DeleteLocalBackupFile();
+                        throw new UpdateToolException(ResourcenLoader.GetString("deviceUpdateStatus_backup_progress") + ResourcenLoader.GetString("deviceUpdateStatus_failed"));
+                    }
                     // Backup callbacks fire while the base is still 0 and add percent * 0.2, so a
                     // finished backup shows 20, the value set here.
                     _progressBarMainPercent = 20;
@@ -373,9 +381,8 @@ namespace ZenroTix
         #region Private Methods
 
         /// <summary>
-        /// Each failed round adds DiscoveryResponseTimeout (2000 ms) to the counter, whatever
-        /// _discoveryTimeout is, so the loop gives up after 300000 / 2000 = 150 failed rounds. The
-        /// real elapsed time depends on how long each discovery actually waits. Returns true as
+        /// Each failed round adds _discoveryTimeout, the wait of that round, to the counter, so
+        /// with 2000 ms the loop gives up after 300000 / 2000 = 150 failed rounds. Returns true as
         /// soon as one round finds the MAC.
         /// </summary>
         private bool FindDevice(string _macAddr, int _discoveryTimeout, ref DiscoveryClient.DiscoveryData _discoverData)
@@ -385,7 +392,7 @@ namespace ZenroTix
             //Search device for at most 300000 ms (=300 sec.) after update was finished
             while (_discoveryClnt.FindDeviceWithMacAddress(_macAddr, _discoveryTimeout, ref _discoverData) == false)
             {
-                nTimeInMs += (ushort)DiscoveryClient.DiscoveryResponseTimeout;
+                nTimeInMs += _discoveryTimeout;
                 if (nTimeInMs >= 300000)
                 {
                     bRet = false;
@@ -413,29 +420,29 @@ namespace ZenroTix
         {
             // Subscribers added through the IDeviceHandler interface land on the public events, so
             // the On... methods reach them.
-            add { _UpdateDeviceInfo += new UpdateDeviceInfo(value); }
-            remove { _UpdateDeviceInfo -= new UpdateDeviceInfo(value); }
+            add { _UpdateDeviceInfo += value; }
+            remove { _UpdateDeviceInfo -= value; }
         }
         event CurrentDeviceAction IDeviceHandler.CurrentDeviceAction
         {
-            add { _CurrentDeviceAction += new CurrentDeviceAction(value); }
-            remove { _CurrentDeviceAction -= new CurrentDeviceAction(value); }
+            add { _CurrentDeviceAction += value; }
+            remove { _CurrentDeviceAction -= value; }
         }
 
         event AddLogInfo IDeviceHandler.AddLogInfo
         {
-            add { _AddLogInfo += new AddLogInfo(value); }
-            remove { _AddLogInfo -= new AddLogInfo(value); }
+            add { _AddLogInfo += value; }
+            remove { _AddLogInfo -= value; }
         }
         event AddStatusInfo IDeviceHandler.AddStatusInfo
         {
-            add { _AddStatusInfo += new AddStatusInfo(value); }
-            remove { _AddStatusInfo -= new AddStatusInfo(value); }
+            add { _AddStatusInfo += value; }
+            remove { _AddStatusInfo -= value; }
         }
         event SetProgressBarDevice IDeviceHandler.SetProgressBarDevice
         {
-            add { _SetProgressBarDevice += new SetProgressBarDevice(value); }
-            remove { _SetProgressBarDevice -= new SetProgressBarDevice(value); }
+            add { _SetProgressBarDevice += value; }
+            remove { _SetProgressBarDevice -= value; }
         }
 
         /// <summary>

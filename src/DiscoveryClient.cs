@@ -260,7 +260,7 @@ namespace ZenroTix
 
             for (int nIdx = 0; nIdx < pResponses.Length; nIdx++)
             {
-                string strResponse = Encoding.UTF7.GetString(pResponses[nIdx].bData);
+                string strResponse = Encoding.UTF8.GetString(pResponses[nIdx].bData);
                 int nPos = strResponse.IndexOf(DiscoveryResponseString);
 
                 if (nPos != -1)

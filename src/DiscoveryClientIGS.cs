@@ -82,7 +82,7 @@ namespace ZenroTix
                     int nPos = deviceData.FullResponse.IndexOf("IG/S ");
                     if (nPos != -1 && FirmwareVersion.Length > 0)
                     {
-                        nPos += FirmwareVersion.Length;
+                        nPos += "IG/S ".Length;
                         int nNextStart = deviceData.FullResponse.IndexOf(ParameterSeparator, nPos);
                         if (nNextStart != -1)
                         {

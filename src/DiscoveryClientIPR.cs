@@ -55,7 +55,8 @@ namespace ZenroTix
                     int idx = dd.IpAddress.IndexOf(Convert.ToChar(9), 0);
                     dd.IpAddress = dd.IpAddress.Substring(0, idx);
                     idx = dd.SubNetMask.IndexOf(Convert.ToChar(9), 0);
-                    dd.SubNetMask = dd.SubNetMask.Substring(0, idx);
+                    if (idx != -1)
+                        dd.SubNetMask = dd.SubNetMask.Substring(0, idx);
 
                     // Reduces the version to its first x.y.z, so "V1.2.3 rel" becomes "1.2.3" and
                     // text without three numbers becomes "0.0.0".
@@ -182,7 +183,8 @@ namespace ZenroTix
                 int idx = deviceData.IpAddress.IndexOf(Convert.ToChar(9), 0);
                 deviceData.IpAddress = deviceData.IpAddress.Substring(0, idx);
                 idx = deviceData.SubNetMask.IndexOf(Convert.ToChar(9), 0);
-                deviceData.SubNetMask = deviceData.SubNetMask.Substring(0, idx);
+                if (idx != -1)
+                    deviceData.SubNetMask = deviceData.SubNetMask.Substring(0, idx);
 
                 FirmwareFileSearch.VersionInfo vInfo = new FirmwareFileSearch.VersionInfo();
                 vInfo.FromString(deviceData.FirmwareVersion);
@@ -219,9 +221,9 @@ namespace ZenroTix
             int idx_fifth = strData.IndexOf("PA");
             int idx_sixth = strData.IndexOf("ECU");
 
-            // A key found at index 0 counts as absent, and a failed check returns the response
-            // unchanged.
-            if ((idx_first > 0) && (idx_forth > 0) && (idx_fifth > 0) && (idx_sixth > 0))
+            // A key found at index 0 counts as absent, as does a Subnet missing or after PA, and a
+            // failed check returns the response unchanged.
+            if ((idx_first > 0) && (idx_forth > 0) && (idx_second > 0) && (idx_fifth > idx_second) && (idx_sixth > 0))
             {
                 string strNewExtData = strData.Substring(idx_first, idx_forth - idx_first);
                 strNewExtData += strData.Substring(idx_second, idx_fifth - idx_second);

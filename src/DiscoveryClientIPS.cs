@@ -53,7 +53,8 @@ namespace ZenroTix
                 int idx = deviceData.IpAddress.IndexOf(Convert.ToChar(9), 0);
                 deviceData.IpAddress = deviceData.IpAddress.Substring(0, idx);
                 idx = deviceData.SubNetMask.IndexOf(Convert.ToChar(9), 0);
-                deviceData.SubNetMask = deviceData.SubNetMask.Substring(0, idx);
+                if (idx != -1)
+                    deviceData.SubNetMask = deviceData.SubNetMask.Substring(0, idx);
 
                 // Any surrounding text is dropped, and a string without three dotted numbers
                 // becomes "0.0.0".
@@ -84,7 +85,8 @@ namespace ZenroTix
                     int idx = dd.IpAddress.IndexOf(Convert.ToChar(9), 0);
                     dd.IpAddress = dd.IpAddress.Substring(0, idx);
                     idx = dd.SubNetMask.IndexOf(Convert.ToChar(9), 0);
-                    dd.SubNetMask = dd.SubNetMask.Substring(0, idx);
+                    if (idx != -1)
+                        dd.SubNetMask = dd.SubNetMask.Substring(0, idx);
 
                     FirmwareFileSearch.VersionInfo vInfo = new FirmwareFileSearch.VersionInfo();
                     vInfo.FromString(dd.FirmwareVersion);
@@ -224,8 +226,9 @@ namespace ZenroTix
             int idx_fifth = strData.IndexOf("PA");
             int idx_sixth = strData.IndexOf("ECU");
 
-            // If DHCP, IpAdd, PA or ECU is missing or at position 0, the raw response is returned.
-            if ((idx_first > 0) && (idx_forth > 0) && (idx_fifth > 0) && (idx_sixth > 0))
+            // If DHCP, IpAdd, Subnet, PA or ECU is missing or at position 0, or PA comes before
+            // Subnet, the raw response is returned.
+            if ((idx_first > 0) && (idx_forth > 0) && (idx_second > 0) && (idx_fifth > idx_second) && (idx_sixth > 0))
             {
                 string strNewExtData = strData.Substring(idx_first, idx_forth - idx_first);
                 strNewExtData += strData.Substring(idx_second, idx_fifth - idx_second);

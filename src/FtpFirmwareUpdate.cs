@@ -132,6 +132,7 @@ namespace ZenroTix
             _WaitEvent = new ManualResetEvent(false);
             StartUploadFirmwareAsync(Param);
             _WaitEvent.WaitOne();
+            _WaitEvent.Close();
             Param.DataStream.Close();
             return _lastResult;
         }
@@ -230,6 +231,8 @@ namespace ZenroTix
             {
                 if (requestStream != null)
                 {
+                    // Closes the data connection also when a write failed.
+                    requestStream.Close();
                     requestStream = null;
                 }
                 // Handlers run on the callback's thread, before _lastResult is updated and before

@@ -96,10 +96,11 @@ namespace ZenroTix
                     udpDesc.bData[3].Equals(0x04) &&
                     udpDesc.bData.Length > 30)
                 {
-                    // Takes the 30 bytes starting at offset 30 and cuts them at the first NUL, so
-                    // a shorter name loses its padding; a reply under 60 bytes makes GetString
-                    // throw, and the method returns an empty string.
-                    string data = System.Text.Encoding.UTF7.GetString(udpDesc.bData, 30, 30);
+                    // Takes the 30 bytes starting at offset 30 as ISO 8859-1 text, the name's
+                    // encoding in KNXnet/IP, and cuts them at the first NUL, so a shorter name
+                    // loses its padding; a reply under 60 bytes makes GetString throw, and the
+                    // method returns an empty string.
+                    string data = System.Text.Encoding.GetEncoding("iso-8859-1").GetString(udpDesc.bData, 30, 30);
                     int i = data.IndexOf('\x00');
                     if (i != -1)
                         name = data.Substring(0, i);
@@ -125,6 +126,9 @@ namespace ZenroTix
             bytes[9] = ipAddr[1];
             bytes[10] = ipAddr[2];
             bytes[11] = ipAddr[3];
+            // The answers go to the port the listener is bound to, high byte first.
+            bytes[12] = (byte)(DiscoverySrcPort >> 8);
+            bytes[13] = (byte)DiscoverySrcPort;
 
             try{
                 RemoteCallSync.UdpSrcData[] udpData =
@@ -136,9 +140,14 @@ namespace ZenroTix
             }
             finally
             {
-                // Runs whether the search returns or throws, so the sync object is disposed after
-                // every search.
-                _remoteCallSync.Dispose();
+                // Runs whether the search returns or throws: the sync object is disposed after
+                // every search and a fresh one takes its place for the next request. Before Init
+                // there is none.
+                if (_remoteCallSync != null)
+                {
+                    _remoteCallSync.Dispose();
+                    _remoteCallSync = new RemoteCallSync(_udpClientListener);
+                }
             }
             return null;
         }

@@ -37,6 +37,9 @@ namespace ZenroTix
 
         public void Start(IPEndPoint ipLocalEndPoint)
         {
+            // The client of the constructor or of Stop is released first, which also frees an
+            // endpoint the constructor bound.
+            _udpClient.Close();
             _udpClient = new UdpClient(ipLocalEndPoint);
             _port = ipLocalEndPoint.Port;
             _thread = new Thread(new ThreadStart(UDPWorkerThreadFunc));
@@ -46,6 +49,7 @@ namespace ZenroTix
 
         public void Start(int port)
         {
+            _udpClient.Close();
             _udpClient = new UdpClient(port);
             _port = port;
             _thread = new Thread(new ThreadStart(UDPWorkerThreadFunc));
@@ -56,6 +60,8 @@ namespace ZenroTix
         public void Dispose()
         {
             Stop();
+            // Stop leaves a fresh client for SendTo, which is not needed any more.
+            _udpClient.Close();
         }
 
         // Stop the thread
@@ -96,7 +102,16 @@ namespace ZenroTix
                         // Receive overwrites this with the sender's real address and port.
                         IPEndPoint ipRemoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
 
-                        receiveBytes = _udpClient.Receive(ref ipRemoteEndPoint);
+                        try
+                        {
+                            receiveBytes = _udpClient.Receive(ref ipRemoteEndPoint);
+                        }
+                        // A reset report, as Windows gives after a send to a port where nothing
+                        // listens, is no reason to stop receiving.
+                        catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset)
+                        {
+                            continue;
+                        }
 
                         // Without subscribers, datagrams are still read and simply dropped.
                         if (DataReceived != null)

@@ -195,6 +195,47 @@ namespace ZenroTix.Tests
             }
         }
 
+        private int _statusLines;
+
+        private void CountStatus(string mac, string text)
+        {
+            _statusLines++;
+        }
+
+        /// <summary>
+        /// A subscriber taken off through the interface with a fresh delegate hears no more.
+        /// </summary>
+        [Theory]
+        [InlineData(DeviceTypes.dtTGS)]
+        [InlineData(DeviceTypes.dtIGS)]
+        [InlineData(DeviceTypes.dtIPR)]
+        [InlineData(DeviceTypes.dtIPS)]
+        public void HandlerEventsUnsubscribeThroughTheInterface(DeviceTypes type)
+        {
+            IDeviceHandler handler = type == DeviceTypes.dtTGS ? new DeviceHandlerTGS() : type == DeviceTypes.dtIGS ? new DeviceHandlerIGS()
+                : type == DeviceTypes.dtIPR ? (IDeviceHandler)new DeviceHandlerIPR() : new DeviceHandlerIPS();
+            handler.AddStatusInfo += CountStatus;
+            handler.AddStatusInfo -= CountStatus;
+            _statusLines = 0;
+            handler.SearchDevices(new IPEndPoint(IPAddress.Parse(IPAddressUtil.ReturnAllValidIPAddresses()[0]), 0), 200);
+            Assert.Equal(0, _statusLines);
+        }
+
+        /// <summary>
+        /// The KNX client reads names also after a multicast search.
+        /// </summary>
+        [Fact]
+        public void KnxNameAfterMulticastSearch()
+        {
+            using (KNXDiscoveryClient client = new KNXDiscoveryClient())
+            {
+                IPEndPoint local = new IPEndPoint(IPAddress.Parse(IPAddressUtil.ReturnAllValidIPAddresses()[0]), 0);
+                client.Init(local);
+                client.DiscoveryKNXDevices(local, 200);
+                Assert.Equal("Router Floor 1", client.GetKNXDeviceName(local, "10.77.0.31", 3671, 2000));
+            }
+        }
+
         [Fact]
         public void IgsHandlerLogsAsIgs()
         {

@@ -16,7 +16,7 @@ namespace ZenroTix.Tests
     {
         private const int ResponderPort = 45900;
 
-        private static DiscoveryClient.DiscoveryData Discover(DeviceTypes type, string answer)
+        private static DiscoveryClient.DiscoveryData Discover(DeviceTypes type, string answer, bool byMac = false)
         {
             UdpClient responder = new UdpClient(new IPEndPoint(IPAddress.Any, ResponderPort));
             Thread thread = new Thread(() =>
@@ -43,7 +43,13 @@ namespace ZenroTix.Tests
                         using (DiscoveryClientTGS c = new DiscoveryClientTGS()) { c.DiscoveryDstPort = ResponderPort; c.Init(local); found = c.DiscoverDevices(500); }
                         break;
                     case DeviceTypes.dtIGS:
-                        using (DiscoveryClientIGS c = new DiscoveryClientIGS()) { c.DiscoveryDstPort = ResponderPort; c.Init(local); found = c.DiscoverDevices(500); }
+                        using (DiscoveryClientIGS c = new DiscoveryClientIGS())
+                        {
+                            c.DiscoveryDstPort = ResponderPort;
+                            c.Init(local);
+                            DiscoveryClient.DiscoveryData d = null;
+                            found = !byMac ? c.DiscoverDevices(500) : c.FindDeviceWithMacAddress("02:5a:54:00:00:11", 500, ref d) ? new[] { d } : null;
+                        }
                         break;
                     case DeviceTypes.dtIPR:
                         using (DiscoveryClientIPR c = new DiscoveryClientIPR()) { c.DiscoveryDstPort = ResponderPort; c.Init(local); found = c.DiscoverDevices(500); }
@@ -96,6 +102,34 @@ namespace ZenroTix.Tests
             Assert.Equal(version, data.FirmwareVersion);
             Assert.Equal(name, data.DeviceName);
             Assert.Equal(name == "Bootloader", data.IsBootloader);
+        }
+
+        /// <summary>
+        /// Found by MAC, a bootloader's version gets the text after "IG/S " added.
+        /// </summary>
+        [Fact]
+        public void IgsBootloaderVersionByMac()
+        {
+            DiscoveryClient.DiscoveryData data = Discover(DeviceTypes.dtIGS, string.Format(IGS, "Bootloader V1.4"), true);
+            Assert.True(data.IsBootloader);
+            Assert.Equal("1.3.9 Bootloader V1.4", data.FirmwareVersion);
+        }
+
+        /// <summary>
+        /// An IPR or IPS answer without Subnet, or with PA before it, keeps its whole text as
+        /// extended data.
+        /// </summary>
+        [Theory]
+        [InlineData(DeviceTypes.dtIPR, "\tSubnet=255.255.255.0", "")]
+        [InlineData(DeviceTypes.dtIPS, "\tSubnet=255.255.255.0", "")]
+        [InlineData(DeviceTypes.dtIPR, "DHCP=", "PA=0x1300\nDHCP=")]
+        [InlineData(DeviceTypes.dtIPS, "DHCP=", "PA=0x1300\nDHCP=")]
+        public void FwuAnswerWithoutSubnetOrWithPaFirst(DeviceTypes type, string oldText, string newText)
+        {
+            string answer = string.Format(FWU, type == DeviceTypes.dtIPR ? "IPR" : "IPS", "", "0x1300").Replace(oldText, newText);
+            DiscoveryClient.DiscoveryData data = Discover(type, answer);
+            Assert.Equal("02:5A:54:00:00:11", data.MacAddress);
+            Assert.Equal(answer, data.ExtendedData);
         }
 
         [Fact]

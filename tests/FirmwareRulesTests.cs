@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -89,12 +90,17 @@ namespace ZenroTix.Tests
 
         /// <summary>
         /// The backup keeps what follows the first blank line of the answer, blank lines inside
-        /// the configuration included.
+        /// the configuration included; an answer of only a header leaves an empty backup, one
+        /// without a blank line is kept whole, and a download that breaks off is no backup. The
+        /// local name follows the MAC set last.
         /// </summary>
-        [Fact]
-        public void BackupDropsTheHttpHeader()
+        [Theory]
+        [InlineData("HTTP/1.0 200 OK\r\nContent-Length: 24\r\n\r\nDeviceName=A\r\n\r\nRoom=B\r\n", "DeviceName=A\r\n\r\nRoom=B\r\n", false)]
+        [InlineData("HTTP/1.0 200 OK\r\n\r\n", "", false)]
+        [InlineData("DeviceName=A\r\n", "DeviceName=A\r\n", false)]
+        [InlineData("HTTP/1.0 200 OK\r\n\r\nDeviceName=A\r\n", null, true)]
+        public void BackupDropsTheHttpHeader(string answer, string backup, bool reset)
         {
-            byte[] body = Encoding.ASCII.GetBytes("DeviceName=A\r\n\r\nRoom=B\r\n");
             TcpListener server = new TcpListener(IPAddress.Loopback, 80);
             server.Start();
             Thread serve = new Thread(() =>
@@ -103,17 +109,33 @@ namespace ZenroTix.Tests
                 {
                     NetworkStream s = c.GetStream();
                     s.Read(new byte[256], 0, 256);
-                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: " + body.Length + "\r\n\r\n");
-                    s.Write(head, 0, head.Length);
-                    s.Write(body, 0, body.Length);
+                    byte[] bytes = Encoding.ASCII.GetBytes(answer);
+                    s.Write(bytes, 0, bytes.Length);
+                    if (reset)
+                    {
+                        Thread.Sleep(200);
+                        c.Client.LingerState = new LingerOption(true, 0);
+                        c.Client.Close();
+                    }
                 }
             });
             serve.Start();
             ConfigurationManager cfg = new ConfigurationManager(IPAddress.Loopback, "02:00:00:00:00:01");
+            cfg.MacAddress = "02:00:00:00:00:02";
+            Assert.Equal("backup_02-00-00-00-00-02.tgs", cfg.LocalBackupFilename);
+            List<int> progress = new List<int>();
+            bool? finished = null;
+            cfg.OnBackupProgress += p => progress.Add(p);
+            cfg.OnBackupFinished += r => finished = r;
             try
             {
-                Assert.True(cfg.Backup(1000));
-                Assert.Equal(body, File.ReadAllBytes(cfg.LocalBackupFilename));
+                Assert.Equal(backup != null, cfg.Backup(1000));
+                Assert.Equal(backup != null, finished);
+                Assert.Equal(backup != null, progress.Contains(100));
+                if (backup != null)
+                {
+                    Assert.Equal(Encoding.ASCII.GetBytes(backup), File.ReadAllBytes(cfg.LocalBackupFilename));
+                }
             }
             finally
             {
@@ -143,8 +165,8 @@ namespace ZenroTix.Tests
 
         /// <summary>
         /// From the window: an IPR row while IPR has no firmware files ends red with the "no
-        /// firmware file" message; then a TGS row whose chosen file vanished since the start ends
-        /// the run with the "does not exist" message.
+        /// firmware file" message; then a TGS row whose chosen file vanished since the start fails
+        /// with the "does not exist" message.
         /// </summary>
         [Fact]
         public void UpdateWithoutFirmwareFileEndsWithItsMessages()
@@ -157,7 +179,7 @@ namespace ZenroTix.Tests
                 string[] lines = UpdateTests.StatusLines(form);
                 Assert.Contains(ipr + " " + ResourcenLoader.GetString("deviceUpdateStatus_error") + " " + ResourcenLoader.GetString("Firmware_no_file"), lines);
                 Assert.Contains(tgs + " " + ResourcenLoader.GetString("firmwareNoExist"), lines);
-                Assert.Contains(string.Format(ResourcenLoader.GetString("deviceUpdateFinalStatusMessage"), 0, 1), lines);
+                Assert.Contains(string.Format(ResourcenLoader.GetString("deviceUpdateFinalStatusMessage"), 0, 2), lines);
                 FormHost.Ui(() => form.Close());
             }
             finally

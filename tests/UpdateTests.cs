@@ -4,7 +4,9 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -69,19 +71,44 @@ namespace ZenroTix.Tests
             Assert.False(File.Exists("backup_02-5A-54-00-00-12.tgs"));
         }
 
+        /// <summary>
+        /// A second update on the same handler whose file the device cannot fetch fails, though
+        /// the first transfer reached 100; the wait for the transfer is ended early here instead
+        /// of after its five minutes. The device is restarted out of its bootloader afterwards.
+        /// </summary>
+        private void SecondUpdateWithoutTransferFails(IDeviceHandler handler, string ip, string mac)
+        {
+            IPEndPoint local = new IPEndPoint(IPAddress.Parse(IPAddressUtil.ReturnAllValidIPAddresses()[0]), 0);
+            EventWaitHandle transferDone = (EventWaitHandle)handler.GetType().GetField("_arEvent", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(handler);
+            string inProgress = ResourcenLoader.GetString("deviceUpdateStatus_update_in_progress");
+            AddLogInfo endWait = (m, t) =>
+            {
+                if (t.EndsWith(inProgress))
+                    new Thread(() => { Thread.Sleep(2000); transferDone.Set(); }).Start();
+            };
+            handler.AddLogInfo += endWait;
+            Assert.False(handler.StartUpdate(local, ip, "255.255.255.0", "10.77.0.1", mac, Path.Combine(Path.GetTempPath(), "zenrotix-missing.bin"), DiscoveryClient.DiscoveryResponseTimeout));
+            handler.AddLogInfo -= endWait;
+            Assert.True(handler.DeviceRestart(local, ip, mac));
+        }
+
         [Fact]
         public void IprUpdateByTftp()
         {
-            DiscoveryClient.DiscoveryData data = Update(new DeviceHandlerIPR(), "10.77.0.32", "02:5A:52:00:00:32", "IPR", "2.2.0");
+            DeviceHandlerIPR handler = new DeviceHandlerIPR();
+            DiscoveryClient.DiscoveryData data = Update(handler, "10.77.0.32", "02:5A:52:00:00:32", "IPR", "2.2.0");
             Assert.Equal("Router Floor 2", data.DeviceName);
+            SecondUpdateWithoutTransferFails(handler, "10.77.0.32", "02:5A:52:00:00:32");
         }
 
         [Fact]
         public void IpsUpdateRestartsTheDeviceLeftInItsBootloader()
         {
-            DiscoveryClient.DiscoveryData data = Update(new DeviceHandlerIPS(), "10.77.0.42", "02:5A:53:00:00:42", "IPS", "3.3.0");
+            DeviceHandlerIPS handler = new DeviceHandlerIPS();
+            DiscoveryClient.DiscoveryData data = Update(handler, "10.77.0.42", "02:5A:53:00:00:42", "IPS", "3.3.0");
             Assert.Equal("Interface West", data.DeviceName);
             Assert.False(data.IsBootloader);
+            SecondUpdateWithoutTransferFails(handler, "10.77.0.42", "02:5A:53:00:00:42");
         }
 
         [Theory]
