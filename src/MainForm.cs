@@ -216,6 +216,12 @@ namespace ZenroTix
             // just before it.
             InitialUpdateCommonDialogFirmware();
 
+            // The search's worker reports through statusMsgList and lv_all, whose InvokeRequired
+            // is true only once their handles exist (Mono looks at the control's own handle), so
+            // they are made here; else the worker fills the lists while Show builds them.
+            IntPtr listHandle = statusMsgList.Handle;
+            listHandle = lv_all.Handle;
+
             // Selecting the stored adapter here raises cbIPAddresses_SelectedIndexChanged, so a
             // first device search already starts during construction. Its SaveSetting call is
             // skipped because _formInitialized is still false.
@@ -640,8 +646,11 @@ namespace ZenroTix
                         {
                             OnAddLogInfo("", String.Format("{0} {1}", di.Firmware, String.Format(ResourcenLoader.GetString("firmwareNoExist"))));
                             OnAddStatusInfo("", String.Format("{0} {1}", di.Firmware, String.Format(ResourcenLoader.GetString("firmwareNoExist"))));
-                            // This break leaves the foreach loop, not just this device.
-                            break;
+                            // This device fails, and the loop goes on with the next one.
+                            OnSetDeviceColor(di.DeviceMAC, di.DeviceType, Color.Red);
+                            UpdateFailure++;
+                            OnRemovePB(di.DeviceMAC, di.DeviceType);
+                            continue;
                         }
 
                         // The four branches share one pattern: a retry loop while the type's combo
@@ -1947,7 +1956,8 @@ namespace ZenroTix
         /// Handles selection changes in all five lists. While unlocked it shows the selected
         /// device's details, refuses devices outside the subnet, highlights the chosen device in
         /// every list, and updates the button state. While locked, or on a deselect, it clears the
-        /// details when nothing is left selected and forces the row unselected.
+        /// details and disables the device actions when nothing is left selected, and forces the
+        /// row unselected.
         /// </summary>
         private void lv_ItemSelectionChanged(object sender, ListViewItemSelectionChangedEventArgs e)
         {
@@ -2023,6 +2033,9 @@ namespace ZenroTix
                         tbExtendedDeviceInfo.Text = "";
                         tbExtendedDeviceInfo.ScrollBars = ScrollBars.None;
                         ListViewManager.ResetColorDeviceRow(ref _arrLV);
+                        // With nothing selected, the device actions are disabled.
+                        _selectedItemsCount = 0;
+                        ChangeStateUI(_buttonsLocked);
                     }
 
                     // Forces the row unselected. While a worker runs this reverts every selection
