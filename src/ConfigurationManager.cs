@@ -128,7 +128,6 @@ namespace ZenroTix
                 // The timestamp is taken once, so every dated local name this instance produces
                 // carries the construction time.
                 m_strDateTime = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
-                m_strMacAddress = m_macAddress.Replace(':', '-');
                 m_isValid = true;
                 SetBackupFilenames();
             }
