@@ -10,7 +10,7 @@ namespace ZenroTix
 {
     public class ComboBoxEx : ComboBox
     {
-        public bool AllowChoosingOderFirmware { get; set; }
+        public bool AllowChoosingOlderFirmware { get; set; }
         public int MostRecentFirmwareIndex { get; set; } = -1;
         public int PrevIndex { get; set; } = -1;
 

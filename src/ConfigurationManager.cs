@@ -307,19 +307,19 @@ namespace ZenroTix
                 using (BinaryReader br = new BinaryReader(fileStream))
                 {
                     byte[] buffer = br.ReadBytes((int)fileStream.Length);
-                    int gdoIndex = -1;
-                    // Scans for the first CR LF CR LF, and gdoIndex stops on its first CR. For
+                    int separatorIndex = -1;
+                    // Scans for the first CR LF CR LF, and separatorIndex stops on its first CR. For
                     // "HTTP/1.0 200 OK\r\n\r\n", that is index 15, so the body starts at 19 and is
-                    // empty. Without a separator gdoIndex ends on the last byte, and as for an
-                    // empty file (gdoIndex -1) no rewrite happens.
+                    // empty. Without a separator separatorIndex ends on the last byte, and as for an
+                    // empty file (separatorIndex -1) no rewrite happens.
                     foreach (var b in buffer)
                     {
-                        gdoIndex++;
+                        separatorIndex++;
                         if (b == 13 && //cr
-                            buffer.Length >= gdoIndex + 4 && //is minimum lenght
-                            buffer[gdoIndex + 1] == 10 && //lf
-                            buffer[gdoIndex + 2] == 13 && //cr
-                            buffer[gdoIndex + 3] == 10 //lf
+                            buffer.Length >= separatorIndex + 4 && //is minimum lenght
+                            buffer[separatorIndex + 1] == 10 && //lf
+                            buffer[separatorIndex + 2] == 13 && //cr
+                            buffer[separatorIndex + 3] == 10 //lf
                             )
                         { break; }
                     }
@@ -329,10 +329,10 @@ namespace ZenroTix
                     fileStream.Close();
 
 
-                    if (gdoIndex != -1 && buffer.Length >= gdoIndex + 4)
+                    if (separatorIndex != -1 && buffer.Length >= separatorIndex + 4)
                     {
-                        byte[] newBuff = new byte[buffer.Length - (gdoIndex + 4)];
-                        Array.Copy(buffer, gdoIndex + 4, newBuff, 0, newBuff.Length);
+                        byte[] newBuff = new byte[buffer.Length - (separatorIndex + 4)];
+                        Array.Copy(buffer, separatorIndex + 4, newBuff, 0, newBuff.Length);
                         File.WriteAllBytes(filename, newBuff);
                     }
                 }

@@ -113,7 +113,7 @@ namespace ZenroTix
         /// Exists only during StartUpdate; its callbacks below serve the firmware file, report
         /// progress and signal the end of the transfer.
         /// </summary>
-        private TFTPServer _tftServer = null;
+        private TFTPServer _tftpServer = null;
         /// <summary>
         /// The overall progress already reached; TFTP progress is added on top of it.
         /// </summary>
@@ -336,18 +336,18 @@ namespace ZenroTix
                 OnSetProgressBarDevice(0);
                 // TFTP
                 _firmwareFile = strFirmware;
-                _tftServer = new TFTPServer();
+                _tftpServer = new TFTPServer();
                 // The handlers are attached before Start, so the first read request already has a
                 // file source.
-                _tftServer.GetFileHandler += new TFTPServer.GetFileDelegate(OnGetFile);
-                _tftServer.ProceedProgress += new TFTPServer.ProceedProgressDelegate(OnProceedProgress);
-                _tftServer.FinishDoReadRequest += new TFTPServer.FinishDoReadRequestDelegate(OnFinishDoReadRequest);
+                _tftpServer.GetFileHandler += new TFTPServer.GetFileDelegate(OnGetFile);
+                _tftpServer.ProceedProgress += new TFTPServer.ProceedProgressDelegate(OnProceedProgress);
+                _tftpServer.FinishDoReadRequest += new TFTPServer.FinishDoReadRequestDelegate(OnFinishDoReadRequest);
                 _discoveryClnt = new DiscoveryClientIPR();
                 _discoveryClntKNX = new KNXDiscoveryClient();
 
                 _discoveryClnt.Init(pIPEndPoint);
-                _tftServer.Start(pIPEndPoint);
-                _tftServer.DeviceType = 1;
+                _tftpServer.Start(pIPEndPoint);
+                _tftpServer.DeviceType = 1;
                 DiscoveryClient.DiscoveryData data = new DiscoveryClient.DiscoveryData();
                 data.MacAddress = strMACAddr;
                 data.IpAddress = strDeviceIP;
@@ -449,8 +449,8 @@ namespace ZenroTix
                     OnAddLogInfo(ResourcenLoader.GetString("deviceUpdateStatus_failed"));
                 }
                 OnSetProgressBarDevice(100);
-                _tftServer.Stop();
-                _tftServer = null;
+                _tftpServer.Stop();
+                _tftpServer = null;
                 _discoveryClntKNX.Dispose();
                 _discoveryClnt.Dispose();
             }

@@ -66,7 +66,7 @@ namespace ZenroTix
 		/// Exists only while StartUpdate runs; it is created there and set back to null in its
 		/// finally block.
 		/// </summary>
-		private TFTPServer _tftServer = null;
+		private TFTPServer _tftpServer = null;
 		private DiscoveryClientIPS _discoveryClnt = new DiscoveryClientIPS();
 		private KNXDiscoveryClient _discoveryClntKNX = new KNXDiscoveryClient();
 		private string _strMACAddr = string.Empty;
@@ -252,15 +252,15 @@ namespace ZenroTix
 
 				// The handlers must be attached before Start so the first file request and
 				// progress callback reach this instance.
-				_tftServer = new TFTPServer();
-				_tftServer.GetFileHandler += new TFTPServer.GetFileDelegate(OnGetFile);
-				_tftServer.ProceedProgress += new TFTPServer.ProceedProgressDelegate(OnProceedProgress);
-				_tftServer.FinishDoReadRequest += new TFTPServer.FinishDoReadRequestDelegate(OnFinishDoReadRequest);
+				_tftpServer = new TFTPServer();
+				_tftpServer.GetFileHandler += new TFTPServer.GetFileDelegate(OnGetFile);
+				_tftpServer.ProceedProgress += new TFTPServer.ProceedProgressDelegate(OnProceedProgress);
+				_tftpServer.FinishDoReadRequest += new TFTPServer.FinishDoReadRequestDelegate(OnFinishDoReadRequest);
 				_discoveryClnt = new DiscoveryClientIPS();
 				_discoveryClntKNX = new KNXDiscoveryClient();
 				_discoveryClnt.Init(pIPEndPoint);
-				_tftServer.Start(pIPEndPoint);
-                _tftServer.DeviceType = 0;
+				_tftpServer.Start(pIPEndPoint);
+                _tftpServer.DeviceType = 0;
 
 				DiscoveryClient.DiscoveryData discoveryData = new DiscoveryClient.DiscoveryData();
 				discoveryData.MacAddress = strMACAddr;
@@ -366,8 +366,8 @@ namespace ZenroTix
 				// Runs on every path, so the bar reaches 100 whether the update succeeded or
 				// failed.
 				OnSetProgressBarDevice(100);
-				_tftServer.Stop();
-				_tftServer = null;
+				_tftpServer.Stop();
+				_tftpServer = null;
 				_discoveryClnt.Dispose();
 				_discoveryClntKNX.Dispose();
 			}

@@ -325,7 +325,7 @@ namespace ZenroTix
             int nNextStart;
             DiscoveryData retVal = new DiscoveryData();
 
-            string test1 = "";
+            string strAppBuildVersion = "";
 
             // Takes the text after the first "(" up to CRLF, minus its last character:
             // "(1.2.3)\r\n" yields "1.2.3". This seeds AppBuildVersion, and the build number found
@@ -338,10 +338,10 @@ namespace ZenroTix
 
                 if (nNextStart != -1)
                 {
-                    test1 = test1 + Response.Substring(nPos, nNextStart - nPos - 1);
+                    strAppBuildVersion = strAppBuildVersion + Response.Substring(nPos, nNextStart - nPos - 1);
                 }
             }
-            retVal.AppBuildVersion = test1;
+            retVal.AppBuildVersion = strAppBuildVersion;
 
             nPos = Response.IndexOf(KeyIpAddr);
             if (nPos != -1 && KeyIpAddr.Length > 0)

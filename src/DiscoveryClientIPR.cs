@@ -215,19 +215,19 @@ namespace ZenroTix
         }
         private string SplitExtendedData(string strData)
         {
-            int idx_first = strData.IndexOf("DHCP");
-            int idx_second = strData.IndexOf("Subnet");
-            int idx_forth = strData.IndexOf("IpAdd");
-            int idx_fifth = strData.IndexOf("PA");
-            int idx_sixth = strData.IndexOf("ECU");
+            int startDHCP = strData.IndexOf("DHCP");
+            int startSubnet = strData.IndexOf("Subnet");
+            int startIpAdd = strData.IndexOf("IpAdd");
+            int startPA = strData.IndexOf("PA");
+            int startECU = strData.IndexOf("ECU");
 
             // A key found at index 0 counts as absent, as does a Subnet missing or after PA, and a
             // failed check returns the response unchanged.
-            if ((idx_first > 0) && (idx_forth > 0) && (idx_second > 0) && (idx_fifth > idx_second) && (idx_sixth > 0))
+            if ((startDHCP > 0) && (startIpAdd > 0) && (startSubnet > 0) && (startPA > startSubnet) && (startECU > 0))
             {
-                string strNewExtData = strData.Substring(idx_first, idx_forth - idx_first);
-                strNewExtData += strData.Substring(idx_second, idx_fifth - idx_second);
-                strNewExtData += strData.Substring(idx_sixth, strData.Length - idx_sixth);
+                string strNewExtData = strData.Substring(startDHCP, startIpAdd - startDHCP);
+                strNewExtData += strData.Substring(startSubnet, startPA - startSubnet);
+                strNewExtData += strData.Substring(startECU, strData.Length - startECU);
                 strNewExtData = strNewExtData.Replace("\t", "\r\n");
                 return strNewExtData;
             }

@@ -105,18 +105,18 @@ namespace ZenroTix
         /// </summary>
         private string SplitExtendedData(string strData)
         {
-            int idx_first = strData.IndexOf("Subnet");
-            int idx_second = strData.IndexOf("MacAdd");
-            int idx_third = strData.IndexOf("BaseT");
-            int idx_forth = strData.IndexOf("Firmware");
-            int idx_fifth = strData.IndexOf("Build");
-            int idx_sixth = strData.IndexOf("PA");
+            int startSubnet = strData.IndexOf("Subnet");
+            int startMacAdd = strData.IndexOf("MacAdd");
+            int startBaseT = strData.IndexOf("BaseT");
+            int startFirmware = strData.IndexOf("Firmware");
+            int startBuild = strData.IndexOf("Build");
+            int startPA = strData.IndexOf("PA");
 
-            if ((idx_first > 0) && (idx_second > 0) && (idx_third > 0) && (idx_sixth > 0) && (idx_forth > 0) && (idx_fifth > 0))
+            if ((startSubnet > 0) && (startMacAdd > 0) && (startBaseT > 0) && (startPA > 0) && (startFirmware > 0) && (startBuild > 0))
             {
-                string strNewExtData = strData.Substring(idx_first, idx_second - idx_first);
-                strNewExtData += strData.Substring(idx_third, idx_forth - idx_third);
-                strNewExtData += strData.Substring(idx_fifth, idx_sixth - idx_fifth);
+                string strNewExtData = strData.Substring(startSubnet, startMacAdd - startSubnet);
+                strNewExtData += strData.Substring(startBaseT, startFirmware - startBaseT);
+                strNewExtData += strData.Substring(startBuild, startPA - startBuild);
                 return strNewExtData;
             }
             // Otherwise a bootloader response is cut to start at "Bootloader", and any other

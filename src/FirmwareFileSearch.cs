@@ -210,8 +210,8 @@ namespace ZenroTix
         /// </summary>
         private static FirmwareInfo ParseFile(string Filename)
         {
-            FirmwareInfo versionInfo = new FirmwareInfo();
-            versionInfo.firmwarename = (string)Filename.Clone();
+            FirmwareInfo firmwareInfo = new FirmwareInfo();
+            firmwareInfo.firmwarename = Filename;
             int nIdx = Filename.LastIndexOf("_");
             Filename = Filename.Remove(nIdx); //Remove Extension
             nIdx = Filename.LastIndexOf("_");
@@ -221,8 +221,8 @@ namespace ZenroTix
             {
                 Filename = Filename.Remove(0, 1);
             }
-            versionInfo.versionInfo.FromString(Filename);
-            return versionInfo;
+            firmwareInfo.versionInfo.FromString(Filename);
+            return firmwareInfo;
         }
 
         /// <summary>
@@ -296,7 +296,7 @@ namespace ZenroTix
             foreach (FirmwareInfoDeviceType item in firmwares)
             {
                 int nFirmwares = -1;
-                FirmwareInfo versionInfo = new FirmwareInfo();
+                FirmwareInfo mostRecentFirmware = new FirmwareInfo();
                 if (item.firmwares != null)
                 {
                     foreach (FirmwareInfo itemInfo in item.firmwares)
@@ -309,19 +309,19 @@ namespace ZenroTix
                             // empty list leaves it at -1 and flags nothing.
                             if (nFirmwares == 0)
                             {
-                                versionInfo = itemInfo;
+                                mostRecentFirmware = itemInfo;
                                 continue;
                             }
-                            if (versionInfo.versionInfo.NeedUpdate(itemInfo.versionInfo))
+                            if (mostRecentFirmware.versionInfo.NeedUpdate(itemInfo.versionInfo))
                             {
-                                versionInfo = itemInfo;
+                                mostRecentFirmware = itemInfo;
                             }
                     }
 
                     if (nFirmwares >= 0)
                     {
-                        versionInfo.UseForUpdate = true;
-                        versionInfo.MostRecentVersion = true;
+                        mostRecentFirmware.UseForUpdate = true;
+                        mostRecentFirmware.MostRecentVersion = true;
                     }
                 }
             }

@@ -179,22 +179,22 @@ namespace ZenroTix
 
         private void AsyncUploadFirmwareCallback(IAsyncResult obj)
         {
-            AsyncGetRequestStreamContext async_result = (AsyncGetRequestStreamContext)(obj.AsyncState);
+            AsyncGetRequestStreamContext asyncContext = (AsyncGetRequestStreamContext)(obj.AsyncState);
             FtpFirmwareUpdateResult ftpResult = new FtpFirmwareUpdateResult();
-            ftpResult.Param = async_result.Param;
+            ftpResult.Param = asyncContext.Param;
             Stream requestStream = null;
             try
             {
                 // Failures from here to the server reply are caught and stored in the result
                 // instead of being thrown. The callback may run on a thread-pool thread.
-                requestStream = async_result.Request.EndGetRequestStream(obj);
+                requestStream = asyncContext.Request.EndGetRequestStream(obj);
 
                 int readBytes;
                 const int BufferSize = 4096;
                 long currentFilePos = 0;
-                long fileSize = async_result.Param.DataStream.Length; // FileSize
+                long fileSize = asyncContext.Param.DataStream.Length; // FileSize
                 byte[] buffer = new byte[BufferSize];
-                while ((readBytes = async_result.Param.DataStream.Read(buffer, 0, buffer.Length)) > 0)
+                while ((readBytes = asyncContext.Param.DataStream.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     if (_onFtpUploadProgress != null)
                     {
@@ -213,7 +213,7 @@ namespace ZenroTix
 
                 // The upload only completes once the request stream is closed, and GetResponse
                 // then waits for the server's final reply.
-                FtpWebResponse clRsp = (FtpWebResponse)async_result.Request.GetResponse();
+                FtpWebResponse clRsp = (FtpWebResponse)asyncContext.Request.GetResponse();
                 clRsp.Close();
                 
                 //// Eval Result

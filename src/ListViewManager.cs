@@ -338,19 +338,17 @@ namespace ZenroTix
         {
             ListViewItem[] items;
             DeviceTypes dt;
-            int ColNameIndex, ColPhyIndex, ColNewFirmwareIndex, ColFirmFirmwareIndex, ColIPIndex, ColMACIndex;
+            int ColNameIndex, ColPhyIndex, ColFirmwareVersionIndex, ColFirmwareStatusIndex, ColIPIndex, ColMACIndex;
             foreach (ListViewEx lv in lvs)
             {
                 items = lv.Items.Find(strMacAddr, true);
                 dt = (DeviceTypes)lv.Tag;
 
-                // The defaults match the TGS/IPR/IPS layout. ColNewFirmwareIndex addresses the
-                // firmware version column, and ColFirmFirmwareIndex addresses the firmware status
-                // column.
+                // The defaults match the TGS/IPR/IPS layout.
                 ColNameIndex = 1;
                 ColPhyIndex = 2;
-                ColNewFirmwareIndex = 5;
-                ColFirmFirmwareIndex = 6;
+                ColFirmwareVersionIndex = 5;
+                ColFirmwareStatusIndex = 6;
                 ColIPIndex = 3;
                 ColMACIndex = 4;
                 switch (dt)
@@ -359,8 +357,8 @@ namespace ZenroTix
                     // by one, and the name write is skipped below.
                     case DeviceTypes.dtIGS:
                         ColPhyIndex = 1;
-                        ColNewFirmwareIndex = 4;
-                        ColFirmFirmwareIndex = 5;
+                        ColFirmwareVersionIndex = 4;
+                        ColFirmwareStatusIndex = 5;
                         ColIPIndex = 2;
                         ColMACIndex = 3;
                         break;
@@ -370,8 +368,8 @@ namespace ZenroTix
                     case DeviceTypes.dtAll:
                         ColNameIndex = 2;
                         ColPhyIndex = 3;
-                        ColNewFirmwareIndex = 6;
-                        ColFirmFirmwareIndex = 7;
+                        ColFirmwareVersionIndex = 6;
+                        ColFirmwareStatusIndex = 7;
                         ColIPIndex = 4;
                         ColMACIndex = 5;
                         break;
@@ -383,8 +381,8 @@ namespace ZenroTix
                     // For IGS, index 1 is not a name column, so the name is not written there.
                     if (dt != DeviceTypes.dtIGS)
                         items[0].SubItems[ColNameIndex].Text = data.DeviceName;
-                    items[0].SubItems[ColNewFirmwareIndex].Text = data.FirmwareVersion;
-                    items[0].SubItems[ColFirmFirmwareIndex].Text = FirmwareFileSearch.CheckFirmwareStatus(firmwares, data.DeviceType, data.FirmwareVersion);
+                    items[0].SubItems[ColFirmwareVersionIndex].Text = data.FirmwareVersion;
+                    items[0].SubItems[ColFirmwareStatusIndex].Text = FirmwareFileSearch.CheckFirmwareStatus(firmwares, data.DeviceType, data.FirmwareVersion);
                     items[0].SubItems[ColIPIndex].Text = data.IpAddress;
                     items[0].SubItems[ColMACIndex].Text = data.MacAddress;
                     items[0].SubItems[ColPhyIndex].Text = data.PhyAddress;

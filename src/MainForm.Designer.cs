@@ -639,7 +639,7 @@ namespace ZenroTix
             // 
             // cbIPSFirmware
             // 
-            this.cbIPSFirmware.AllowChoosingOderFirmware = false;
+            this.cbIPSFirmware.AllowChoosingOlderFirmware = false;
             this.cbIPSFirmware.DrawMode = System.Windows.Forms.DrawMode.OwnerDrawFixed;
             this.cbIPSFirmware.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.cbIPSFirmware.FormattingEnabled = true;
@@ -651,7 +651,7 @@ namespace ZenroTix
             // 
             // cbIPRFirmware
             // 
-            this.cbIPRFirmware.AllowChoosingOderFirmware = false;
+            this.cbIPRFirmware.AllowChoosingOlderFirmware = false;
             this.cbIPRFirmware.DrawMode = System.Windows.Forms.DrawMode.OwnerDrawFixed;
             this.cbIPRFirmware.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.cbIPRFirmware.FormattingEnabled = true;
@@ -663,7 +663,7 @@ namespace ZenroTix
             // 
             // cbIGSFirmware
             // 
-            this.cbIGSFirmware.AllowChoosingOderFirmware = false;
+            this.cbIGSFirmware.AllowChoosingOlderFirmware = false;
             this.cbIGSFirmware.DrawMode = System.Windows.Forms.DrawMode.OwnerDrawFixed;
             this.cbIGSFirmware.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.cbIGSFirmware.FormattingEnabled = true;
@@ -675,7 +675,7 @@ namespace ZenroTix
             // 
             // cbTGSFirmware
             // 
-            this.cbTGSFirmware.AllowChoosingOderFirmware = false;
+            this.cbTGSFirmware.AllowChoosingOlderFirmware = false;
             this.cbTGSFirmware.DrawMode = System.Windows.Forms.DrawMode.OwnerDrawFixed;
             this.cbTGSFirmware.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.cbTGSFirmware.FormattingEnabled = true;
