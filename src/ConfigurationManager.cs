@@ -203,7 +203,6 @@ namespace ZenroTix
                 // and footer sizes must add up to what is sent.
                 long ContentLength = header.Length + fileStream.Length + footer.Length;
 
-                long allLength = ContentLength;
                 long currentLength = 0;
                 request.ContentLength = ContentLength;
 
@@ -227,7 +226,7 @@ namespace ZenroTix
                         if (OnRestoreProgress != null)
                         {
                             currentLength += bytesRead;
-                            double len = (100.0 / allLength) * currentLength;
+                            double len = (100.0 / ContentLength) * currentLength;
                             OnRestoreProgress((int)len);
                         }
                         requestStream.Write(buffer, 0, bytesRead);

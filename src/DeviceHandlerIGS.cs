@@ -153,7 +153,7 @@ namespace ZenroTix
             return bRestartResult;
         }
 
-        // Search all ips devices in subnet
+        // Search all IGS devices in subnet
         public DiscoveryClient.DiscoveryData[] SearchDevices(IPEndPoint pIPEndPoint, int nTimeout)
         {
             // Stays null if discovery throws, so the caller then receives null rather than an
@@ -376,8 +376,7 @@ namespace ZenroTix
         }
 
         /// <summary>
-        /// Explicit interface events forward each handler to the matching public event, wrapped in
-        /// a new delegate.
+        /// Explicit interface events forward each handler to the matching public event.
         /// </summary>
         event UpdateDeviceInfo IDeviceHandler.UpdateDeviceInfo
         {

@@ -160,8 +160,8 @@ namespace ZenroTix
         /// </summary>
         private void OnProceedProgress(long percent)
         {
-            _FirmwareUpdateProgress = (int)percent;
-            OnSetProgressBarDevice((int)(_progressBarMainPercent + (((double)percent * (double)0.65))));
+            _FirmwareUpdateProgress = percent;
+            OnSetProgressBarDevice((int)(_progressBarMainPercent + (percent * 0.65)));
         }
         #endregion TFTPEventHandler
 
@@ -229,9 +229,8 @@ namespace ZenroTix
                 {
                     _discoveryClntKNX = new KNXDiscoveryClient();
                     _discoveryClntKNX.Init(pIPEndPoint);
-                    // 3671 is the standard KNXnet/IP port. An empty result keeps the name that
-                    // discovery supplied.
-                    string deviceName = _discoveryClntKNX.GetKNXDeviceName(pIPEndPoint, data.IpAddress, 3671, 5000);
+                    // An empty result keeps the name that discovery supplied.
+                    string deviceName = _discoveryClntKNX.GetKNXDeviceName(pIPEndPoint, data.IpAddress, _discoveryClntKNX.DiscoveryDstPort, 5000);
                     if (deviceName.Length > 0)
                     {
                         data.DeviceName = deviceName;
@@ -292,7 +291,7 @@ namespace ZenroTix
                     _discoveryClntKNX.Init(pIPEndPoint);
                     foreach (DiscoveryClient.DiscoveryData data in list)
                     {
-                        string deviceName = _discoveryClntKNX.GetKNXDeviceName(pIPEndPoint, data.IpAddress, 3671, 5000);
+                        string deviceName = _discoveryClntKNX.GetKNXDeviceName(pIPEndPoint, data.IpAddress, _discoveryClntKNX.DiscoveryDstPort, 5000);
                         if (deviceName.Length > 0)
                         {
                             data.DeviceName = deviceName;
@@ -404,7 +403,7 @@ namespace ZenroTix
                             if (discKNXDevicesRunning)
                             {
                                 _discoveryClntKNX.Init(pIPEndPoint);
-                                string deviceName = _discoveryClntKNX.GetKNXDeviceName(pIPEndPoint, data.IpAddress, 3671, 5000);
+                                string deviceName = _discoveryClntKNX.GetKNXDeviceName(pIPEndPoint, data.IpAddress, _discoveryClntKNX.DiscoveryDstPort, 5000);
                                 if (deviceName.Length > 0)
                                 {
                                     data.DeviceName = deviceName;
@@ -414,7 +413,7 @@ namespace ZenroTix
                                     // A unit that has just booted may not answer the name query
                                     // yet, so it is asked once more after five seconds.
                                     Thread.Sleep(5000);
-                                    deviceName = _discoveryClntKNX.GetKNXDeviceName(pIPEndPoint, data.IpAddress, 3671, 5000);
+                                    deviceName = _discoveryClntKNX.GetKNXDeviceName(pIPEndPoint, data.IpAddress, _discoveryClntKNX.DiscoveryDstPort, 5000);
                                     if (deviceName.Length > 0)
                                     {
                                         data.DeviceName = deviceName;

@@ -150,7 +150,7 @@ namespace ZenroTix
 				{
 					_discoveryClntKNX = new KNXDiscoveryClient();
 					_discoveryClntKNX.Init(pIPEndPoint);
-					string strDeviceName = _discoveryClntKNX.GetKNXDeviceName(pIPEndPoint, discoverData.IpAddress, 3671, 5000);
+					string strDeviceName = _discoveryClntKNX.GetKNXDeviceName(pIPEndPoint, discoverData.IpAddress, _discoveryClntKNX.DiscoveryDstPort, 5000);
 					// An empty name leaves the name from discovery unchanged.
 					if (strDeviceName.Length > 0)
 						discoverData.DeviceName = strDeviceName;
@@ -205,7 +205,7 @@ namespace ZenroTix
 					{
 						// Sets the name on the device object inside the returned array, so the
 						// caller receives the names with the discovery results.
-						string strDeviceName = _discoveryClntKNX.GetKNXDeviceName(pIPEndPoint, device.IpAddress, 3671, 2000);
+						string strDeviceName = _discoveryClntKNX.GetKNXDeviceName(pIPEndPoint, device.IpAddress, _discoveryClntKNX.DiscoveryDstPort, 2000);
 						if (strDeviceName.Length > 0)
 							device.DeviceName = strDeviceName;
 					}
@@ -320,7 +320,7 @@ namespace ZenroTix
 
 								_discoveryClntKNX.Init(pIPEndPoint);
 								// wait until search device name interrupted or success
-								String strDeviceName = _discoveryClntKNX.GetKNXDeviceName(pIPEndPoint, discoveryData.IpAddress, 3671, 5000);
+								String strDeviceName = _discoveryClntKNX.GetKNXDeviceName(pIPEndPoint, discoveryData.IpAddress, _discoveryClntKNX.DiscoveryDstPort, 5000);
 								if (strDeviceName.Length > 0)
 								{
 									discoveryData.DeviceName = strDeviceName;
@@ -331,7 +331,7 @@ namespace ZenroTix
 									System.Threading.Thread.Sleep(5000);
 									// Second and last attempt after a 5 s pause; if it also
 									// returns an empty string, the name from discovery is kept.
-									strDeviceName = _discoveryClntKNX.GetKNXDeviceName(pIPEndPoint, discoveryData.IpAddress, 3671, 5000);
+									strDeviceName = _discoveryClntKNX.GetKNXDeviceName(pIPEndPoint, discoveryData.IpAddress, _discoveryClntKNX.DiscoveryDstPort, 5000);
 									if (strDeviceName.Length > 0)
 									{
 										discoveryData.DeviceName = strDeviceName;
@@ -411,7 +411,7 @@ namespace ZenroTix
 		/// </summary>
 		void OnProceedProgress(long percent)
 		{
-			_FirmwareUpdateProgress = (int)percent;
+			_FirmwareUpdateProgress = percent;
 			OnSetProgressBarDevice((int)(_progressBarMainPercent + (percent * 0.65)));
 		}
 

@@ -39,7 +39,7 @@ namespace ZenroTix
         /// through a DiscoveryClientIPR reference. Entries are edited in place and the same array
         /// is returned, or null when the base returns null.
         /// </summary>
-        public DiscoveryData[] DiscoverDevices(int nWaitInMs)
+        public new DiscoveryData[] DiscoverDevices(int nWaitInMs)
         {
             DiscoveryData[] DeviceDataArray = base.DiscoverDevices(nWaitInMs);
             if (DeviceDataArray != null)
@@ -52,9 +52,9 @@ namespace ZenroTix
                         dd.DeviceName = "Bootloader";
                         dd.IsBootloader = true;
                     }
-                    int idx = dd.IpAddress.IndexOf(Convert.ToChar(9), 0);
+                    int idx = dd.IpAddress.IndexOf('\t', 0);
                     dd.IpAddress = dd.IpAddress.Substring(0, idx);
-                    idx = dd.SubNetMask.IndexOf(Convert.ToChar(9), 0);
+                    idx = dd.SubNetMask.IndexOf('\t', 0);
                     if (idx != -1)
                         dd.SubNetMask = dd.SubNetMask.Substring(0, idx);
 
@@ -72,7 +72,7 @@ namespace ZenroTix
         /// Sends Blink=1, blocks the calling thread for nWait ms, then sends Blink=0. Returns true
         /// whenever SendCommand lets no UpdateToolException escape.
         /// </summary>
-        public bool BlinkDevice(DiscoveryData Device, int nWait)
+        public new bool BlinkDevice(DiscoveryData Device, int nWait)
         {
             string strBlinkMessage = string.Format(BlinkRequestPattern,
                 Device.MacAddress,
@@ -169,7 +169,7 @@ namespace ZenroTix
             }
         }
 
-        public bool FindDeviceWithMacAddress(string mac, int nWaitForResponseInMs, ref DiscoveryData deviceData)
+        public new bool FindDeviceWithMacAddress(string mac, int nWaitForResponseInMs, ref DiscoveryData deviceData)
         {
             bool bretVal = base.FindDeviceWithMacAddress(mac, nWaitForResponseInMs, ref deviceData);
             if (bretVal)
@@ -180,9 +180,9 @@ namespace ZenroTix
                     deviceData.DeviceName = "Bootloader";
                     deviceData.IsBootloader = true;
                 }
-                int idx = deviceData.IpAddress.IndexOf(Convert.ToChar(9), 0);
+                int idx = deviceData.IpAddress.IndexOf('\t', 0);
                 deviceData.IpAddress = deviceData.IpAddress.Substring(0, idx);
-                idx = deviceData.SubNetMask.IndexOf(Convert.ToChar(9), 0);
+                idx = deviceData.SubNetMask.IndexOf('\t', 0);
                 if (idx != -1)
                     deviceData.SubNetMask = deviceData.SubNetMask.Substring(0, idx);
 

@@ -37,7 +37,7 @@ namespace ZenroTix
         /// FindBootloaderWithMacAddress builds on this method, so changes here affect bootloader
         /// polling too.
         /// </summary>
-        public bool FindDeviceWithMacAddress(string mac, int nWaitForResponseInMs, ref DiscoveryData deviceData)
+        public new bool FindDeviceWithMacAddress(string mac, int nWaitForResponseInMs, ref DiscoveryData deviceData)
         {
             bool bretVal = base.FindDeviceWithMacAddress(mac, nWaitForResponseInMs, ref deviceData);
             if (bretVal)
@@ -50,9 +50,9 @@ namespace ZenroTix
                 }
                 // Cuts the address at its first tab (character 9), which the field is expected to
                 // contain. The subnet mask below gets the same treatment.
-                int idx = deviceData.IpAddress.IndexOf(Convert.ToChar(9), 0);
+                int idx = deviceData.IpAddress.IndexOf('\t', 0);
                 deviceData.IpAddress = deviceData.IpAddress.Substring(0, idx);
-                idx = deviceData.SubNetMask.IndexOf(Convert.ToChar(9), 0);
+                idx = deviceData.SubNetMask.IndexOf('\t', 0);
                 if (idx != -1)
                     deviceData.SubNetMask = deviceData.SubNetMask.Substring(0, idx);
 
@@ -69,7 +69,7 @@ namespace ZenroTix
         /// Applies the same per-device clean-up as FindDeviceWithMacAddress to every entry. It
         /// hides, and does not override, the base method.
         /// </summary>
-        public DiscoveryData[] DiscoverDevices(int nWaitInMs)
+        public new DiscoveryData[] DiscoverDevices(int nWaitInMs)
         {
             DiscoveryData[] DeviceDataArray = base.DiscoverDevices(nWaitInMs);
             if (DeviceDataArray != null)
@@ -82,9 +82,9 @@ namespace ZenroTix
                         dd.DeviceName = "Bootloader";
                         dd.IsBootloader = true;
                     }
-                    int idx = dd.IpAddress.IndexOf(Convert.ToChar(9), 0);
+                    int idx = dd.IpAddress.IndexOf('\t', 0);
                     dd.IpAddress = dd.IpAddress.Substring(0, idx);
-                    idx = dd.SubNetMask.IndexOf(Convert.ToChar(9), 0);
+                    idx = dd.SubNetMask.IndexOf('\t', 0);
                     if (idx != -1)
                         dd.SubNetMask = dd.SubNetMask.Substring(0, idx);
 
@@ -100,7 +100,7 @@ namespace ZenroTix
         /// On and off messages have equal length because only the digit 1 or 0 differs. That lets
         /// one buffer serve both sends with its trailing zero byte intact.
         /// </summary>
-        public bool BlinkDevice(DiscoveryData Device, int nWait)
+        public new bool BlinkDevice(DiscoveryData Device, int nWait)
         {
             string strBlinkMessage = string.Format(BlinkRequestPattern,
                 Device.MacAddress,

@@ -28,7 +28,7 @@ namespace ZenroTix
         }
 
         // Function which searches for an advertisement message of the specified device
-        public DiscoveryData[] DiscoverDevices(int nWaitInMs)
+        public new DiscoveryData[] DiscoverDevices(int nWaitInMs)
         {
             DiscoveryData[] DeviceDataArray = base.DiscoverDevices(nWaitInMs);
             if (DeviceDataArray != null)
@@ -71,7 +71,7 @@ namespace ZenroTix
         /// Does the same bootloader handling as DiscoverDevices for one device found by MAC, and
         /// only when the base found it.
         /// </summary>
-        public bool FindDeviceWithMacAddress(string mac, int nWaitForResponseInMs, ref DiscoveryData deviceData)
+        public new bool FindDeviceWithMacAddress(string mac, int nWaitForResponseInMs, ref DiscoveryData deviceData)
         {
             bool bretVal = base.FindDeviceWithMacAddress(mac, nWaitForResponseInMs, ref deviceData);
             if (bretVal)

@@ -241,7 +241,6 @@ namespace ZenroTix
                 {
                     _onFtpUploadFinished(ftpResult);
                 }
-                _lastResult = new FtpFirmwareUpdateResult();
                 _lastResult = ftpResult;
                 // Releases StartUploadFirmware, which then reads _lastResult.
                 _WaitEvent.Set();

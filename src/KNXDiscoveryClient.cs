@@ -78,7 +78,7 @@ namespace ZenroTix
                 RemoteCallSync.UdpSrcData udpData = _remoteCallSync.SendSync(bytes, endPoint, nWaitInMs);
                 return udpData;
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
             	
             }
@@ -110,7 +110,7 @@ namespace ZenroTix
 
                 return name;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -119,7 +119,7 @@ namespace ZenroTix
         public RemoteCallSync.UdpSrcData[] DiscoveryKNXDevices(IPEndPoint localIP, int nWaitInMs)
         {
             IPAddress discoveryMCAddr = IPAddress.Parse("224.0.23.12");
-            IPEndPoint endpointMC = new IPEndPoint(discoveryMCAddr, (int)DiscoveryDstPort);
+            IPEndPoint endpointMC = new IPEndPoint(discoveryMCAddr, DiscoveryDstPort);
             byte[] ipAddr = localIP.Address.GetAddressBytes();
             byte[] bytes = {6,16,2,1,0,14,8,1, 0,0,0,0,130,54 };
             bytes[8] = ipAddr[0];
@@ -135,7 +135,7 @@ namespace ZenroTix
             _remoteCallSync.SendSyncWaitForMany(bytes, endpointMC, nWaitInMs); 
             return udpData;
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {            	
             }
             finally

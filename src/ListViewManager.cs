@@ -538,7 +538,7 @@ namespace ZenroTix
                     {
                         // bSelectItem works as in MarkListViewRows: null leaves the selection
                         // unchanged.
-                        lvItem = (ListViewItem)item;
+                        lvItem = item;
                         if (bSelectItem.HasValue && lvItem.Selected != bSelectItem.Value)
                             lvItem.Selected = bSelectItem.Value;
 

@@ -146,7 +146,7 @@ namespace ZenroTix
             // An unset index of -1 falls back to the first entry. Setting SelectedIndex fires
             // cbLanguage_SelectedIndexChanged, which does nothing yet because _formInitialized is
             // still false.
-            cbLanguage.SelectedIndex = (Settings.Default.IndexLanguage != -1) ? Settings.Default.IndexLanguage : (int)0;
+            cbLanguage.SelectedIndex = (Settings.Default.IndexLanguage != -1) ? Settings.Default.IndexLanguage : 0;
             // Discovery results arrive through ProgressChanged, which runs on the UI thread. This
             // lets the per-type batches be added to the lists while the worker keeps searching.
             backgroundWorkerDiscovery.ProgressChanged += new ProgressChangedEventHandler(BackgroundWorkerDiscovery_ProgressChanged);
@@ -265,7 +265,7 @@ namespace ZenroTix
             // label reads "<title> v<product version>".
             StringBuilder versionText = new StringBuilder(this.Text);
             versionText.Append(" v");
-            versionText.Append(Application.ProductVersion.ToString());
+            versionText.Append(Application.ProductVersion);
             labelToolVersion.Text = versionText.ToString();
 
             Icon = ResourcenLoader.GetIcon("Icon");
@@ -568,9 +568,9 @@ namespace ZenroTix
             {
                 // The three device actions need at least one selected row. The other controls only
                 // need the absence of a lock.
-                btUpdate.Enabled = (_selectedItemsCount > 0) ? true : false;
-                btRestartDevice.Enabled = (_selectedItemsCount > 0) ? true : false;
-                btBlink.Enabled = (_selectedItemsCount > 0) ? true : false;
+                btUpdate.Enabled = _selectedItemsCount > 0;
+                btRestartDevice.Enabled = _selectedItemsCount > 0;
+                btBlink.Enabled = _selectedItemsCount > 0;
                 bt_SearchDevices.Enabled = true;
                 cbIPAddresses.Enabled = true;
                 cbTGSFirmware.Enabled = true;
@@ -617,7 +617,7 @@ namespace ZenroTix
             // Worker threads in .NET Framework 4.5 do not take over the UI thread's culture.
             // Without these two lines, ResourcenLoader texts written from this thread would come
             // out in the default language.
-            Thread.CurrentThread.CurrentCulture = new CultureInfo(Convert.ToInt32(_currentCulture));
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(_currentCulture);
             Thread.CurrentThread.CurrentUICulture = Thread.CurrentThread.CurrentCulture;
 
             backgroundWorkerUpdateArg args = (backgroundWorkerUpdateArg)e.Argument;
@@ -695,7 +695,7 @@ namespace ZenroTix
                                         // updateReturn stays false. The device is therefore
                                         // coloured red and counted as a failure below.
                                         OnAddLogInfo(di.DeviceMAC, String.Format("{0} {1}", ResourcenLoader.GetString("deviceUpdateStatus_error"), ResourcenLoader.GetString("Firmware_no_file")));
-                                        OnAddStatusInfo(di.DeviceMAC, String.Format("{0} {1} {2}", di.DeviceMAC.ToString(), ResourcenLoader.GetString("deviceUpdateStatus_error"), ResourcenLoader.GetString("Firmware_no_file")));
+                                        OnAddStatusInfo(di.DeviceMAC, String.Format("{0} {1} {2}", di.DeviceMAC, ResourcenLoader.GetString("deviceUpdateStatus_error"), ResourcenLoader.GetString("Firmware_no_file")));
                                         OnCurrentDeviceAction(di.DeviceType, di.DeviceMAC, ResourcenLoader.GetString("Firmware_no_file"));
                                         // Fills the bar to 100 so the row shows as finished even
                                         // though nothing was sent.
@@ -766,7 +766,7 @@ namespace ZenroTix
                                             {
                                                 OnCurrentDeviceAction(di.DeviceType, di.DeviceMAC, ResourcenLoader.GetString("IGS_BootloaderVersion_Error"));
                                                 OnAddLogInfo(di.DeviceMAC, ResourcenLoader.GetString("IGS_BootloaderVersion_Error_FullMsg"));
-                                                OnAddStatusInfo(di.DeviceMAC, String.Format("{0} {1}", di.DeviceMAC.ToString(), ResourcenLoader.GetString("IGS_BootloaderVersion_Error_FullMsg")));
+                                                OnAddStatusInfo(di.DeviceMAC, String.Format("{0} {1}", di.DeviceMAC, ResourcenLoader.GetString("IGS_BootloaderVersion_Error_FullMsg")));
                                                 // Setting i to 3 and breaking ends the retry loop at
                                                 // once. updateReturn stays false, so the device is
                                                 // coloured red and counted as a failure.
@@ -780,7 +780,7 @@ namespace ZenroTix
                                     else
                                     {
                                         OnAddLogInfo(di.DeviceMAC, String.Format("{0} {1}", ResourcenLoader.GetString("deviceUpdateStatus_error"), ResourcenLoader.GetString("Firmware_no_file")));
-                                        OnAddStatusInfo(di.DeviceMAC, String.Format("{0} {1} {2}", di.DeviceMAC.ToString(), ResourcenLoader.GetString("deviceUpdateStatus_error"), ResourcenLoader.GetString("Firmware_no_file")));
+                                        OnAddStatusInfo(di.DeviceMAC, String.Format("{0} {1} {2}", di.DeviceMAC, ResourcenLoader.GetString("deviceUpdateStatus_error"), ResourcenLoader.GetString("Firmware_no_file")));
                                         OnCurrentDeviceAction(di.DeviceType, di.DeviceMAC, ResourcenLoader.GetString("Firmware_no_file"));
                                         OnSetProgressBarDevice(di.DeviceType, di.DeviceMAC, 100);
                                     }
@@ -824,7 +824,7 @@ namespace ZenroTix
                                     else
                                     {
                                         OnAddLogInfo(di.DeviceMAC, String.Format("{0} {1}", ResourcenLoader.GetString("deviceUpdateStatus_error"), ResourcenLoader.GetString("Firmware_no_file")));
-                                        OnAddStatusInfo(di.DeviceMAC, String.Format("{0} {1} {2}", di.DeviceMAC.ToString(), ResourcenLoader.GetString("deviceUpdateStatus_error"), ResourcenLoader.GetString("Firmware_no_file")));
+                                        OnAddStatusInfo(di.DeviceMAC, String.Format("{0} {1} {2}", di.DeviceMAC, ResourcenLoader.GetString("deviceUpdateStatus_error"), ResourcenLoader.GetString("Firmware_no_file")));
                                         OnCurrentDeviceAction(di.DeviceType, di.DeviceMAC, ResourcenLoader.GetString("Firmware_no_file"));
                                         OnSetProgressBarDevice(di.DeviceType, di.DeviceMAC, 100);
                                     }
@@ -864,7 +864,7 @@ namespace ZenroTix
                                     else
                                     {
                                         OnAddLogInfo(di.DeviceMAC, String.Format("{0} {1}", ResourcenLoader.GetString("deviceUpdateStatus_error"), ResourcenLoader.GetString("Firmware_no_file")));
-                                        OnAddStatusInfo(di.DeviceMAC, String.Format("{0} {1} {2}", di.DeviceMAC.ToString(), ResourcenLoader.GetString("deviceUpdateStatus_error"), ResourcenLoader.GetString("Firmware_no_file")));
+                                        OnAddStatusInfo(di.DeviceMAC, String.Format("{0} {1} {2}", di.DeviceMAC, ResourcenLoader.GetString("deviceUpdateStatus_error"), ResourcenLoader.GetString("Firmware_no_file")));
                                         OnCurrentDeviceAction(di.DeviceType, di.DeviceMAC, ResourcenLoader.GetString("Firmware_no_file"));
                                         OnSetProgressBarDevice(di.DeviceType, di.DeviceMAC, 100);
                                     }
@@ -1016,7 +1016,7 @@ namespace ZenroTix
 
             // The worker thread sets its own culture, so messages raised by the handlers during
             // this run use the chosen language.
-            Thread.CurrentThread.CurrentCulture = new CultureInfo(Convert.ToInt32(_currentCulture));
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(_currentCulture);
             Thread.CurrentThread.CurrentUICulture = Thread.CurrentThread.CurrentCulture;
 
             backgroundWorkerUpdateArg args = (backgroundWorkerUpdateArg)e.Argument;
@@ -1076,7 +1076,7 @@ namespace ZenroTix
         /// </summary>
         private void backgroundWorkerRestart_DoWork(object sender, DoWorkEventArgs e)
         {
-            Thread.CurrentThread.CurrentCulture = new CultureInfo(Convert.ToInt32(_currentCulture));
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(_currentCulture);
             Thread.CurrentThread.CurrentUICulture = Thread.CurrentThread.CurrentCulture;
 
             backgroundWorkerUpdateArg args = (backgroundWorkerUpdateArg)e.Argument;
@@ -1230,7 +1230,7 @@ namespace ZenroTix
             // Reset here rather than in the click handler. The count therefore covers exactly the
             // run that backgroundWorkerDiscovery_WorkerCompleted reports on.
             _countDevicesOutOfNetwork = 0;
-            Thread.CurrentThread.CurrentCulture = new CultureInfo(Convert.ToInt32(_currentCulture));
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(_currentCulture);
             Thread.CurrentThread.CurrentUICulture = Thread.CurrentThread.CurrentCulture;
 
             try
@@ -2063,7 +2063,7 @@ namespace ZenroTix
                 // The default name is the localised prefix followed by day, month and year joined
                 // by underscores, without zero padding. The .log extension comes from the dialog
                 // filter.
-                String defaultFile = @ResourcenLoader.GetString("OEM_LogFile_Prefix") + DateTime.Today.Day + "_" + DateTime.Today.Month + "_" + DateTime.Today.Year;
+                String defaultFile = ResourcenLoader.GetString("OEM_LogFile_Prefix") + DateTime.Today.Day + "_" + DateTime.Today.Month + "_" + DateTime.Today.Year;
 
                 // CheckFileExists is false, so a new file name can be entered. OnAddLogInfo
                 // creates it on the first write.
@@ -2325,7 +2325,7 @@ namespace ZenroTix
             // here. In KeyPress, Ctrl+A arrives as character 0x01 and Ctrl+C as 0x03.
             if (Control.ModifierKeys == Keys.Control)
             {
-                if (e.KeyChar == (char)'\x01')
+                if (e.KeyChar == '\x01')
                 {
                     // The CTRL + A key combination was pressed.
                     ListViewEx lv = sender as ListViewEx;
@@ -2337,7 +2337,7 @@ namespace ZenroTix
                         }
                     }
                 }
-                else if (e.KeyChar == (char)'\x03')
+                else if (e.KeyChar == '\x03')
                 {
                     // The CTRL + C key combination was pressed.
                     CopyItemInfoToClipBoard(sender as ListViewEx);
@@ -2416,7 +2416,7 @@ namespace ZenroTix
         /// </summary>
         private void tbExtendedDeviceInfo_KeyPress(object sender, KeyPressEventArgs e)
         {
-            if (Control.ModifierKeys == Keys.Control && e.KeyChar == (char)'\x01')
+            if (Control.ModifierKeys == Keys.Control && e.KeyChar == '\x01')
             {
                 // The CTRL + A key combination was pressed. Select(0, length) rather than
                 // SelectAll: Mono's TextBox selects all on Ctrl+A itself, and SelectAll then
@@ -2433,7 +2433,7 @@ namespace ZenroTix
         {
             if (Control.ModifierKeys == Keys.Control)
             {
-                if (e.KeyChar == (char)'\x01')
+                if (e.KeyChar == '\x01')
                 {
                     // The CTRL + A key combination was pressed.
                     ListView lv = sender as ListView;
@@ -2445,7 +2445,7 @@ namespace ZenroTix
                         }
                     }
                 }
-                else if (e.KeyChar == (char)'\x03')
+                else if (e.KeyChar == '\x03')
                 {
                     // The CTRL + C key combination was pressed.
                     CopyItemInfoToClipBoard(sender as ListView);
