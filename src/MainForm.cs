@@ -644,8 +644,8 @@ namespace ZenroTix
                         // empty or null path skips this check.
                         if (!string.IsNullOrEmpty(di.Firmware) && !File.Exists(di.Firmware))
                         {
-                            OnAddLogInfo("", String.Format("{0} {1}", di.Firmware, String.Format(ResourcenLoader.GetString("firmwareNoExist"))));
-                            OnAddStatusInfo("", String.Format("{0} {1}", di.Firmware, String.Format(ResourcenLoader.GetString("firmwareNoExist"))));
+                            OnAddLogInfo("", String.Format("{0} {1}", di.Firmware, ResourcenLoader.GetString("firmwareNoExist")));
+                            OnAddStatusInfo("", String.Format("{0} {1}", di.Firmware, ResourcenLoader.GetString("firmwareNoExist")));
                             // This device fails, and the loop goes on with the next one.
                             OnSetDeviceColor(di.DeviceMAC, di.DeviceType, Color.Red);
                             UpdateFailure++;
