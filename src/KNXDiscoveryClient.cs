@@ -121,7 +121,7 @@ namespace ZenroTix
             IPAddress discoveryMCAddr = IPAddress.Parse("224.0.23.12");
             IPEndPoint endpointMC = new IPEndPoint(discoveryMCAddr, DiscoveryDstPort);
             byte[] ipAddr = localIP.Address.GetAddressBytes();
-            byte[] bytes = {6,16,2,1,0,14,8,1, 0,0,0,0,130,54 };
+            byte[] bytes = {6,16,2,1,0,14,8,1, 0,0,0,0,0,0 };
             bytes[8] = ipAddr[0];
             bytes[9] = ipAddr[1];
             bytes[10] = ipAddr[2];
